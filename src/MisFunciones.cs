@@ -38,7 +38,7 @@ namespace TCP___Dalnolix
             }
             return "";
         }
-        public static void EjecutarConsulta(String _consulta)
+        public static int EjecutarConsulta(String _consulta)
         {
             IniciarCONEXION();
             SqlCommand _cmd = new SqlCommand();
@@ -51,7 +51,7 @@ namespace TCP___Dalnolix
             }
             try
             {
-                _cmd.ExecuteNonQuery();
+                return _cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -64,6 +64,7 @@ namespace TCP___Dalnolix
 		            con.Close();
 	            }
             }
+            return 0;
         }
         public static DataTable ExtraerTabla(String _consulta)
         {
@@ -104,7 +105,7 @@ namespace TCP___Dalnolix
             return null;
         }
 
-        public static void IniciarCONEXION()
+        public static SqlConnection IniciarCONEXION()
         {
             string _ruta;
             _ruta = AppDomain.CurrentDomain.BaseDirectory;
@@ -135,6 +136,21 @@ namespace TCP___Dalnolix
                     //Agregar la cadena de conexion a la conexion.
                     con.ConnectionString = _strsql;
                 }
+            }
+            return con;
+        }
+
+        public static void EscribirTXT_AUDITORIA(String _titulo, String _texto, String _carpeta)
+        {
+            String _rutaDeTrabajo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _carpeta.Replace('\\', Path.DirectorySeparatorChar));
+            String _nombreArchivo = Path.Combine(_rutaDeTrabajo, _titulo + "_" + DateTime.Now.ToString().Replace("/", ".").Replace(":", ".") + ".txt");
+            try
+            {
+                Directory.CreateDirectory(_rutaDeTrabajo);
+                File.AppendAllText(_nombreArchivo, _texto + Environment.NewLine);
+            }
+            catch (Exception)
+            {
             }
         }
 

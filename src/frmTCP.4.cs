@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Data.SqlClient;
-using MapView___NorvodorMovil;
 
 namespace TCP___Dalnolix
 {

@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Windows.Forms;
-using MapView___NorvodorMovil;
 
 namespace TCP___Dalnolix
 {
@@ -155,7 +154,7 @@ namespace TCP___Dalnolix
                                 qryHeader = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric/*, @CODRUTA as numeric*/ set @CODIGO = (select isnull(MAX(codpresupuesto),0)+1 from PRESUPUESTOVENTAS)  set @NUMPEDIDO = (select isnull(MAX(numpresupuesto),0)+1 from PRESUPUESTOVENTAS)  set @COTIZ2 = (SELECT TOP(1) FACTORVENTA FROM COTIZACION WHERE CODMONEDA = 2 ORDER BY FECGRA DESC) insert into PRESUPUESTOVENTAS(CODPRESUPUESTO, NUMPRESUPUESTO, CODVENDEDOR, CODCLIENTE, TOTALEXENTA, TOTALGRAVADA, TOTALIVA, TOTALDESCUENTO, GPS_LATITUD, GPS_LONGITUD, FECHAPRESUPUESTO, FECHAENVIO, modalidadpago, codmoneda, codcomprobante, codsucursal, codusuario, codempresa, PORCENTAJEDESCUENTO, COTIZACION1, COTIZACION2, TIPOVENTA, TIPOPRECIO, ESTADO, /*DIASVENCIMIENTO, CODRUTA,*/ fecgra ) values (@CODIGO, @NUMPEDIDO, @2, @3, 0, 0, 0, 0, '@5', '@6', '@9', GETDATE(), @8, 1, 17, 1, 1, 1, 0, 1, @COTIZ2, 1, 0, 1, /*@D, @CODRUTA,*/ '@7' ) ";
                                 qryHeader = qryHeader.Replace("@1", LiteralTexto(arrCADENA[1])).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralTexto(arrCADENA[4])).Replace("@5", LiteralTexto(arrCADENA[5])).Replace("@6", LiteralTexto(arrCADENA[6])).Replace("@7", LiteralTexto(arrCADENA[7])).Replace("@8", LiteralNumerico(arrCADENA[8])).Replace("@9", LiteralTexto(arrCADENA[7].Substring(0, 10)) + " 00:00.000");
 
-                                Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.ExecuteNonQuery(qryHeader));
+                                Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeader));
                                 if (rowsAffected > 0)
                                 {
                                     strNCCS = strNCCS + arrCADENA[1] + "*";
@@ -215,7 +214,7 @@ namespace TCP___Dalnolix
                                             qryHeaderAux = qryHeaderAux.Replace("@D", "0");
                                         }
 
-                                        Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.ExecuteNonQuery(qryHeaderAux));
+                                        Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeaderAux));
                                         if (rowsAffected > 0)
                                         {
                                             _ultimo_CODPRESUPUESTO = System.Convert.ToInt32(MisFunciones.ConsultarDatoRapido("SELECT max(CODPRESUPUESTO) as CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE /*FECHAPRESUPUESTO*/FECGRA = '" + LiteralTexto(arrCADENA[7]) + "' /*ORDER BY FECGRA DESC*/ "));
@@ -229,7 +228,7 @@ namespace TCP___Dalnolix
                                         qryHeader = "declare @iva numeric, @precioventaneto numeric, @porcencomi numeric, @ultimo numeric, @promedio numeric  set @iva = (select porcentajeiva from iva where codiva = (select codiva from productos where codproducto = @2 ) )  set @porcencomi = (select porcencomi from productos where codproducto = @2 )  set @ultimo = (select ultimocosto from productos where codproducto = @2 )  set @promedio = (select costopp from productos where codproducto = @2 )  set @precioventaneto = (select precioventa from precio where codproducto = @2 and codlista = (select codlista from clientes where codcliente = (select codcliente from presupuestoventas where codpresupuesto = @c )) )  insert into PRESUPUESTOVENTASDETALLE(CODPRESUPUESTO, CODPRODUCTO, PRECIOVENTABRUTO, PRECIOVENTALISTA, CANTIDAD, codmoneda, iva, precioventaneto, porcencomi, descuento, costoultimo, costopromedio)  values (@c ,@2 ,@3 ,@3 ,@4, 1, @iva , @precioventaneto, @porcencomi, @5, @ultimo, @promedio)       update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c  ";
                                         qryHeader = qryHeader.Replace("@c", _ultimo_CODPRESUPUESTO.ToString()).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralNumerico(arrCADENA[4].Replace(",", "."))).Replace("@5", LiteralNumerico(arrCADENA[5]));
 
-                                        rowsAffected = System.Convert.ToInt32(MisFunciones.ExecuteNonQuery(qryHeader));
+                                        rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeader));
                                         if (rowsAffected > 0)
                                         {
                                             //nada
@@ -247,7 +246,7 @@ namespace TCP___Dalnolix
                                         qryHeader = "declare @iva numeric, @precioventaneto numeric, @porcencomi numeric, @ultimo numeric/*, @promedio numeric*/  set @iva = (select porcentajeiva from iva where codiva = (select codiva from productos where codproducto = @2 ) )  set @porcencomi = (select porcencomi from productos where codproducto = @2 )  set @ultimo = (select ultimocosto from productos where codproducto = @2 )  set @precioventaneto = (select precioventa from precio where codproducto = @2 and codlista = (select codlista from clientes where codcliente = (select codcliente from presupuestoventas where codpresupuesto = @c )) )  insert into PRESUPUESTOVENTASDETALLE(CODPRESUPUESTO, CODPRODUCTO, PRECIOVENTABRUTO, PRECIOVENTALISTA, CANTIDAD, codmoneda, iva, precioventaneto, porcencomi, descuento, costoultimo/*, costopromedio*/, lineanumero)  values (@c ,@2 ,@3 ,@3 ,@4, 1, @iva , @precioventaneto, @porcencomi, @5, @ultimo/*, @promedio*/, 0)       update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c  ";
                                         qryHeader = qryHeader.Replace("@c", _ultimo_CODPRESUPUESTO.ToString()).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralNumerico(arrCADENA[4].Replace(",", "."))).Replace("@5", LiteralNumerico(arrCADENA[5]));
 
-                                        Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.ExecuteNonQuery(qryHeader));
+                                        Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeader));
                                         if (rowsAffected > 0)
                                         {
                                             //nada
