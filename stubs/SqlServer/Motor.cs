@@ -128,13 +128,14 @@ namespace SqlServer
                 {
                     using (SqliteDataReader dr = cmd.ExecuteReader())
                     {
+                        string[] declarados = Enumerable.Range(0, dr.FieldCount).Select(i => Declarado(dr, i)).ToArray();
                         while (dr.Read())
                         {
                             object[] fila = new object[dr.FieldCount];
                             dr.GetValues(fila);
                             r.Datos.Add(fila.Select(Nulo).ToArray());
                         }
-                        r.Columnas = Enumerable.Range(0, dr.FieldCount).Select(i => Describir(dr, i, r.Datos)).ToList();
+                        r.Columnas = Enumerable.Range(0, dr.FieldCount).Select(i => Describir(dr.GetName(i), declarados[i], i, r.Datos)).ToList();
                     }
                     r.Comando = 0xC1;
                     r.Filas = r.Datos.Count;
@@ -155,7 +156,7 @@ namespace SqlServer
             {
                 Variable v;
                 if (!variables.TryGetValue("@" + m.Groups[1].Value, out v)) { throw new InvalidOperationException("Must declare the scalar variable \"@" + m.Groups[1].Value + "\"."); }
-                cmd.Parameters.AddWithValue(m.Value, v.Valor ?? DBNull.Value);
+                cmd.Parameters.AddWithValue(m.Value, (v.Valor is string s ? FechaCliente(s) ?? s : v.Valor) ?? DBNull.Value);
             }
             return cmd;
         }
@@ -172,11 +173,15 @@ namespace SqlServer
             }
         }
 
-        Columna Describir(SqliteDataReader dr, int i, List<object[]> datos)
+        // tipo declarado en el esquema, para una columna de tabla
+        static string Declarado(SqliteDataReader dr, int i)
         {
-            Columna c = new Columna { Nombre = dr.GetName(i), Tipo = TipoColumna.Texto };
-            string declarado = "";
-            try { declarado = dr.GetDataTypeName(i).ToUpperInvariant(); } catch (Exception) { }
+            try { return dr.GetDataTypeName(i).Trim().ToUpperInvariant(); } catch (Exception) { return ""; }
+        }
+
+        Columna Describir(string nombre, string declarado, int i, List<object[]> datos)
+        {
+            Columna c = new Columna { Nombre = nombre, Tipo = TipoColumna.Texto };
             List<object> valores = datos.Select(f => f[i]).Where(v => v != null).ToList();
             if (declarado.Contains("DATE"))
             {
@@ -199,7 +204,7 @@ namespace SqlServer
             {
                 c.Tipo = TipoColumna.Real;
             }
-            else if (valores.Count > 0 && valores.All(v => v is string s && Regex.IsMatch(s, ISO)))
+            else if (valores.Any(v => v is string s && Regex.IsMatch(s, ISO)) && valores.All(v => v is string s && (s == "" || Regex.IsMatch(s, ISO))))
             {
                 c.Tipo = TipoColumna.Fecha;
             }

@@ -21,7 +21,8 @@ namespace TCP___Dalnolix.Tests
         // la fila como la manda el programa: campo*campo*...?
         static string Fila(string tabla, string columnas, int codigo)
         {
-            return string.Join("*", Base.Consultar("SELECT " + columnas + " FROM " + tabla + " WHERE " + columnas.Split(',')[0] + " = " + codigo)[0]
+            string clave = columnas == "*" ? "CODCLIENTE" : columnas.Split(',')[0];
+            return string.Join("*", Base.Consultar("SELECT " + columnas + " FROM " + tabla + " WHERE " + clave + " = " + codigo)[0]
                 .Select(v => v.ToString().Trim())) + "?";
         }
 
@@ -52,6 +53,78 @@ namespace TCP___Dalnolix.Tests
 
             Assert.Equal(new[] { "INSERTAR_" + respuesta + "|" + Fila(tabla, columnas, 3) + Fila(tabla, columnas, 4),
                                  "ACTUALIZAR_" + respuesta + "|" + Fila(tabla, columnas, 2) }, r);
+        }
+    
+        const string COLUMNAS_PRODUCTO = "CODPRODUCTO,CODIGOBARRA,DESPRODUCTO,FECGRA,CODRUBRO,CODFAMILIA,CODLINEA,CODIVA,CODESTADOPRODUCTO,CODPROVEEDOR,CODMEDIDA,PRODUCTOACTIVO";
+
+        [Fact]
+        public void Productos_activos_con_existencia_en_la_sucursal()
+        {
+            Base.Ejecutar("DELETE FROM PRODUCTOS DELETE FROM PRODUCTOSUCURSAL");
+            for (int p = 1; p <= 4; p++)
+            {
+                Base.Ejecutar("INSERT INTO PRODUCTOS (" + COLUMNAS_PRODUCTO + ") VALUES (" + p + ", '77" + p + "', 'Producto " + p + "', '" + FECHA + "', 1, 2, 3, 4, 5, 6, 7, " + (p == 3 ? 0 : 1) + ")");
+                Base.Ejecutar("INSERT INTO PRODUCTOSUCURSAL (CODPRODUCTO, CODSUCURSAL, CANTIDAD) VALUES (" + p + ", 1, " + (p == 4 ? 0 : 8) + ")");
+            }
+
+            string[] r = Dispositivo.Enviar("PRODUCTOS|VE[2]!", 2);
+
+            Assert.Equal(new[] { "INSERTAR_PRODUCTOS|" + Fila("PRODUCTOS", COLUMNAS_PRODUCTO, 1) + Fila("PRODUCTOS", COLUMNAS_PRODUCTO, 2), "ACTUALIZAR_PRODUCTOS|" }, r);
+        }
+
+        [Fact]
+        public void Clientes_del_cobrador_o_del_vendedor()
+        {
+            Base.Ejecutar("DELETE FROM CLIENTES " +
+                "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA) VALUES (1, 1, 2, 'Ana', 'Ruiz', '" + FECHA + "') " +
+                "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA, GPS_LATITUD) VALUES (2, 1, 3, 'Luis', 'Paz', '" + FECHA + "', '-25.3') " +
+                "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA) VALUES (3, 4, 2, 'Eva', 'Sosa', '" + FECHA + "')");
+
+            Assert.Equal(new[] { "INSERTAR_CLIENTES|" + Fila("CLIENTES", "*", 1) + Fila("CLIENTES", "*", 2), "ACTUALIZAR_CLIENTES|" }, Dispositivo.Enviar("CLIENTES|CO[1]!", 2));
+            Assert.Equal("INSERTAR_CLIENTES|" + Fila("CLIENTES", "*", 1) + Fila("CLIENTES", "*", 3), Dispositivo.Enviar("CLIENTES|VE[2]!", 2)[0]);
+        }
+
+        // clientes 1 y 2 del cobrador 7, 3 del cobrador 8; ventas 10 y 11 del cliente 1, 12 del 2, 13 del 3
+        static void CargarCuentas(DateTime vencimiento)
+        {
+            Base.Ejecutar("DELETE FROM CLIENTES DELETE FROM VENTAS DELETE FROM FACTURACOBRAR DELETE FROM DOCUMENTOSENTREGADOS");
+            for (int c = 1; c <= 3; c++)
+            {
+                Base.Ejecutar("INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, NUMCLIENTE, NOMBRE, APELLIDO, FECGRA, FECGRACENSO) VALUES (" + c + ", " + (c == 3 ? 8 : 7) + ", " + (100 + c) + ", 'Nombre " + c + "', 'Apellido', '" + FECHA + "', '" + FECHA + "')");
+            }
+            foreach (int v in new[] { 10, 11, 12, 13 })
+            {
+                Base.Ejecutar("INSERT INTO VENTAS (CODVENTA, NUMVENTA, CODCLIENTE, TOTALEXENTA, TOTALGRAVADA, TOTALIVA, TOTALDESCUENTO) VALUES (" + v + ", 'F-" + v + "', " + (v < 12 ? 1 : v - 10) + ", 100, 1000, 100, 50)");
+                Base.Ejecutar("INSERT INTO FACTURACOBRAR (CODVENTA, CODNUMEROCUOTA, IMPORTECUOTA, SALDOCUOTA, FECHAVCTO) VALUES (" + v + ", 1, 600, 400, '" + vencimiento + "')");
+                Base.Ejecutar("INSERT INTO DOCUMENTOSENTREGADOS (CODVENTA, CODCOBRADOR, CODCOMPROBANTE, NUMEROPLANILLA) VALUES (" + v + ", " + (v == 13 ? 8 : 7) + ", 42, 1)");
+            }
+        }
+
+        static string Cuenta(int venta, int cliente, DateTime vencimiento)
+        {
+            return venta + "*F-" + venta + "*" + cliente + "*1150*1*600*400*" + vencimiento + "?";
+        }
+
+        [Fact]
+        public void Cuentas_del_cobrador_que_vencen_desde_hoy()
+        {
+            DateTime vencimiento = DateTime.Today.AddDays(10);
+            CargarCuentas(vencimiento);
+            Base.Ejecutar("INSERT INTO FACTURACOBRAR (CODVENTA, CODNUMEROCUOTA, IMPORTECUOTA, SALDOCUOTA, FECHAVCTO) VALUES (10, 2, 600, 0, '" + vencimiento + "')");
+
+            Assert.Equal(new[] { "INSERTAR_CUENTAS|" + Cuenta(10, 1, vencimiento) + Cuenta(11, 1, vencimiento) + Cuenta(12, 2, vencimiento) }, Dispositivo.Enviar("CUENTAS|CO[7]!", 1));
+        }
+
+        [Fact]
+        public void Planilla_clientes_y_cuentas_de_los_documentos_entregados_al_cobrador()
+        {
+            DateTime vencimiento = DateTime.Today.AddDays(-3);
+            CargarCuentas(vencimiento);
+
+            string[] r = Dispositivo.Enviar("PLANILLA|CO[7]2*?11*?", 2);
+
+            Assert.Equal("INSERTAR_CLIENTES|1* ****7* **101*Nombre 1*Apellido****** *****" + FECHA + "* ************************" + FECHA + "?", r[0]);
+            Assert.Equal("INSERTAR_CUENTAS|" + Cuenta(10, 1, vencimiento) + Cuenta(12, 2, vencimiento), r[1]);
         }
     }
 }
