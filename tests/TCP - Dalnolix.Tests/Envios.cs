@@ -47,5 +47,73 @@ namespace TCP___Dalnolix.Tests
             Assert.Equal(2, Base.Consultar("SELECT CODCOBRANZA FROM CAJAFACTURASCREDITO").Count);
             Assert.Equal("'Guaranies'", Dato("SELECT MONEDA FROM AUDITORIAMOVIMIENTOS WHERE OBSERVACION = 'Nº RECIBO: 1001'"));
         }
+    
+        // cliente 1 (lista 1), producto 5 con IVA 10 % (coheficiente 1,1) y producto 6 exento
+        static void Catalogos()
+        {
+            Base.Ejecutar("DELETE FROM CLIENTES DELETE FROM COTIZACION DELETE FROM SUCURSAL DELETE FROM PRODUCTOS DELETE FROM IVA DELETE FROM PRECIO DELETE FROM AUDITORIAMOVIMIENTOS " +
+                "INSERT INTO CLIENTES (CODCLIENTE, NOMBRE, APELLIDO, CODRUTA, CODLISTA, CODCHOFER) VALUES (1, 'Ana', 'Ruiz', 4, 1, 2) " +
+                "INSERT INTO COTIZACION (CODMONEDA, FACTORCOBRO, FACTORVENTA, FECGRA) VALUES (2, 7000, 7100, '01/12/2026 08:00:00') " +
+                "INSERT INTO SUCURSAL (CODSUCURSAL, NUMSUCURSAL, DESSUCURSAL) VALUES (11, 1, 'Central') " +
+                "INSERT INTO PRODUCTOS (CODPRODUCTO, DESPRODUCTO, CODIVA, PORCENCOMI, ULTIMOCOSTO, COSTOPP) VALUES (5, 'Yerba', 1, 2, 5000, 5200) " +
+                "INSERT INTO PRODUCTOS (CODPRODUCTO, DESPRODUCTO, CODIVA, PORCENCOMI, ULTIMOCOSTO, COSTOPP) VALUES (6, 'Sal', 2, 2, 1000, 1100) " +
+                "INSERT INTO IVA (CODIVA, PORCENTAJEIVA, COHEFICIENTE) VALUES (1, 10, 1.1) " +
+                "INSERT INTO IVA (CODIVA, PORCENTAJEIVA, COHEFICIENTE) VALUES (2, 0, 0) " +
+                "INSERT INTO PRECIO (CODPRODUCTO, CODLISTA, PRECIOVENTA) VALUES (5, 1, 10000) " +
+                "INSERT INTO PRECIO (CODPRODUCTO, CODLISTA, PRECIOVENTA) VALUES (6, 1, 3000)");
+        }
+
+        static void Ventas()
+        {
+            Catalogos();
+            Base.Ejecutar("DELETE FROM VENTAS DELETE FROM VENTASDETALLE DELETE FROM FACTURACOBRAR DELETE FROM CAJAFACTURASCOBRADAS DELETE FROM CAJAFORMACOBRO " +
+                "INSERT INTO VENTAS (CODVENTA, NUMVENTA) VALUES (20, '2999') " +
+                "INSERT INTO CAJAFACTURASCOBRADAS (CODINGRESO, CODVENTA) VALUES (70, 21) " +
+                "INSERT INTO CAJAFORMACOBRO (CODINGRESO, IMPORTE) VALUES (70, 0) " +
+                "INSERT INTO FACTURACOBRAR (CODVENTA, CODNUMEROCUOTA, IMPORTECUOTA, SALDOCUOTA) VALUES (22, 1, 0, 0)");
+        }
+
+        // venta 3001 al contado con timbrado, con una linea gravada y una exenta; venta 3002 a credito
+        const string VENTA_3001 = "¿13001*9*1*x*-25.3*-57.6*05/12/2026 10:30:00*0*1*T123*?¿21*5*11000*2*?¿22*6*3000*1*?";
+        const string VENTA_3002 = "¿13002*9*1*x*-25.3*-57.6*05/12/2026 11:00:00*1*1*?¿21*5*22000*1*?";
+
+        [Fact]
+        public void Ventas_guarda_cabeceras_lineas_totales_y_cobro()
+        {
+            Ventas();
+
+            Assert.Equal(new[] { "ENVIADOS_VENTAS|3001*3002" }, Dispositivo.Enviar("VENTAS|" + VENTA_3001 + VENTA_3002 + "!-", 1));
+
+            Assert.Equal(new object[] { 21m, 9m, 11m, 3000m, 20000m, 2000m, "T123", new DateTime(2026, 12, 5) },
+                Base.Consultar("SELECT CODVENTA, CODVENDEDOR, CODSUCURSAL, TOTALEXENTA, TOTALGRAVADA, TOTALIVA, NROTIMBRADO, FECHAVENTA FROM VENTAS WHERE NUMVENTA = '3001'").Single());
+            Assert.Equal(new object[] { 10000m, 10m, "Yerba" }, Base.Consultar("SELECT PRECIOVENTANETO, IVA, DESCRIPCIONPRODUCTO FROM VENTASDETALLE WHERE CODVENTA = 21 AND CODPRODUCTO = 5").Single());
+            Assert.Equal(25000m, Dato("SELECT IMPORTE FROM CAJAFORMACOBRO WHERE CODINGRESO = 70"));
+            Assert.Equal(new object[] { 22000m, 22000m }, Base.Consultar("SELECT IMPORTECUOTA, SALDOCUOTA FROM FACTURACOBRAR WHERE CODVENTA = 22").Single());
+            Assert.Equal(new object[] { "CLIENTE: Ruiz Ana", 25000m, 2m }, Base.Consultar("SELECT OBSERVACION, IMPORTE, DETALLE FROM AUDITORIAMOVIMIENTOS WHERE NUMERO = '3001'").Single());
+            Assert.Equal("-25.3", Dato("SELECT GPS_LATITUD FROM CLIENTES WHERE CODCLIENTE = 1"));
+        }
+
+        static void Pedidos()
+        {
+            Catalogos();
+            Base.Ejecutar("DELETE FROM PRESUPUESTOVENTAS DELETE FROM PRESUPUESTOVENTASDETALLE " +
+                "INSERT INTO PRESUPUESTOVENTAS (CODPRESUPUESTO, NUMPRESUPUESTO) VALUES (40, 8)");
+        }
+
+        const string PEDIDO_4001 = "¿14001*9*1*x*-25.3*-57.6*05/12/2026 10:30:00*1*?¿21*5*11000*2*0*?";
+        const string PEDIDO_4002 = "¿14002*9*1*x*-25.3*-57.6*05/12/2026 11:00:00*0*?¿21*6*3000*3*0*?";
+
+        [Fact]
+        public void Pedidos_guarda_cabeceras_lineas_y_totales()
+        {
+            Pedidos();
+
+            Assert.Equal(new[] { "ENVIADOS_PEDIDOS|4001*4002" }, Dispositivo.Enviar("PEDIDOS|" + PEDIDO_4001 + PEDIDO_4002 + "!-", 1));
+
+            Assert.Equal(new object[] { 9m, 9m, 1m, 20000m, 2000m, new DateTime(2026, 12, 5) },
+                Base.Consultar("SELECT NUMPRESUPUESTO, CODVENDEDOR, CODCLIENTE, TOTALGRAVADA, TOTALIVA, FECHAPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE CODPRESUPUESTO = 41").Single());
+            Assert.Equal(new object[] { 11000m, 10000m, 2m }, Base.Consultar("SELECT PRECIOVENTABRUTO, PRECIOVENTANETO, CANTIDAD FROM PRESUPUESTOVENTASDETALLE WHERE CODPRESUPUESTO = 41").Single());
+            Assert.Equal(new object[] { 10m, 9000m, 0m }, Base.Consultar("SELECT NUMPRESUPUESTO, TOTALGRAVADA, TOTALIVA FROM PRESUPUESTOVENTAS WHERE CODPRESUPUESTO = 42").Single());
+        }
     }
 }
