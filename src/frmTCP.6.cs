@@ -134,6 +134,7 @@ namespace TCP___Dalnolix
                 {
                     if (bool_ventasporvendedor == false)
                     {
+                        boo_conectarcabecera = false;
                         string qry = "select isnull(max(codpresupuesto), 0) from presupuestoventas where CODCLIENTE = @3 and CODVENDEDOR = @2 and FECGRA = '@7' ";
                         string qryHeader = "";
 

@@ -126,5 +126,39 @@ namespace TCP___Dalnolix.Tests
             Assert.Equal("INSERTAR_CLIENTES|1* ****7* **101*Nombre 1*Apellido****** *****" + FECHA + "* ************************" + FECHA + "?", r[0]);
             Assert.Equal("INSERTAR_CUENTAS|" + Cuenta(10, 1, vencimiento) + Cuenta(12, 2, vencimiento), r[1]);
         }
+    
+        [Fact]
+        public void Dispositivo_sin_datos_recibe_todas_las_filas()
+        {
+            Base.Ejecutar("DELETE FROM BANCO");
+            Cargar("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 1, FECHA);
+            Cargar("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 2, FECHA);
+
+            Assert.Equal(new[] { "INSERTAR_BANCO|" + Fila("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 1) + Fila("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 2), "ACTUALIZAR_BANCO|" },
+                Dispositivo.Enviar("BANCOS|CO[1]!", 2));
+        }
+
+        [Fact]
+        public void La_hora_pm_del_dispositivo_se_lee_en_24_horas()
+        {
+            Base.Ejecutar("DELETE FROM BANCO");
+            Cargar("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 1, FECHA);
+            Cargar("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 2, FECHA.Date.AddHours(12.5));
+            Cargar("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 3, FECHA);
+
+            string[] r = Dispositivo.Enviar("BANCOS|CO[1]1*01/12/2026 03:15:00 p.m.?2*01/12/2026 12:30:00 p.m.?3*01/12/2026 03:15:00 a.m.?!", 2);
+
+            Assert.Equal(new[] { "INSERTAR_BANCO|", "ACTUALIZAR_BANCO|" + Fila("BANCO", "CODBANCO,NUMBANCO,DESBANCO,FECGRA", 3) }, r);
+        }
+
+        [Fact]
+        public void Cuentas_deja_fuera_las_cuotas_vencidas_y_las_ventas_del_dispositivo()
+        {
+            DateTime vencimiento = DateTime.Today;
+            CargarCuentas(vencimiento);
+            Base.Ejecutar("UPDATE FACTURACOBRAR SET FECHAVCTO = '" + DateTime.Today.AddDays(-1) + "' WHERE CODVENTA = 11");
+
+            Assert.Equal(new[] { "INSERTAR_CUENTAS|" + Cuenta(10, 1, vencimiento) }, Dispositivo.Enviar("CUENTAS|CO[7]12?!", 1));
+        }
     }
 }

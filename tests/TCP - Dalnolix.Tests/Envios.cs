@@ -16,15 +16,14 @@ namespace TCP___Dalnolix.Tests
         {
             Base.Ejecutar("DELETE FROM COBRANZAS DELETE FROM COTIZACION DELETE FROM MONEDA DELETE FROM NUMERORECIBO DELETE FROM FACTURACOBRAR " +
                 "DELETE FROM FACTURAAFECTADA DELETE FROM DOCUMENTOSENTREGADOS DELETE FROM CHEQUERECIBIDO DELETE FROM CAJAFACTURASCREDITO DELETE FROM AUDITORIAMOVIMIENTOS " +
-                "DELETE FROM TARJETA DELETE FROM DEFINIDOS DELETE FROM NOTACREDITO DELETE FROM CLIENTES " +
+                "DELETE FROM TARJETA DELETE FROM DEFINIDOS DELETE FROM NOTACREDITO " +
                 "INSERT INTO COBRANZAS (CODCOBRANZA, NUMCOMPROBANTE, CODCOBRADOR, IMPORTECOBRO) VALUES (500, 900, 7, 10) " +
                 "INSERT INTO COTIZACION (CODMONEDA, FACTORCOBRO, FACTORVENTA, FECGRA) VALUES (2, 7000, 7100, '01/12/2026 08:00:00') " +
                 "INSERT INTO MONEDA (CODMONEDA, DESMONEDA) VALUES (1, 'Guaranies') " +
                 "INSERT INTO NUMERORECIBO (CODCOBRADOR, CODCOMPROBANTE, ULTIMO) VALUES (7, 19, 10) " +
                 "INSERT INTO FACTURACOBRAR (CODVENTA, CODNUMEROCUOTA, IMPORTECUOTA, SALDOCUOTA) VALUES (10, 1, 400, 400) " +
                 "INSERT INTO FACTURAAFECTADA (CODAFECTADA) VALUES (1) " +
-                "INSERT INTO DOCUMENTOSENTREGADOS (CODVENTA, CODCOBRADOR, CODCOMPROBANTE, NUMEROPLANILLA, FECGRA) VALUES (10, 7, 42, 3, '01/12/2026 08:00:00') " +
-                "INSERT INTO CLIENTES (CODCLIENTE, NOMBRE, APELLIDO) VALUES (1, 'Ana', 'Ruiz')");
+                "INSERT INTO DOCUMENTOSENTREGADOS (CODVENTA, CODCOBRADOR, CODCOMPROBANTE, NUMEROPLANILLA, FECGRA) VALUES (10, 7, 42, 3, '01/12/2026 08:00:00')");
         }
 
         const string RECIBO_1001 = "¿11001*1*7*1*1*1*1*300*0*-25.3*-57.6*05/12/2026 10:30:00*?¿210*1*300*05/12/2026 10:30:00*?";
@@ -114,6 +113,51 @@ namespace TCP___Dalnolix.Tests
                 Base.Consultar("SELECT NUMPRESUPUESTO, CODVENDEDOR, CODCLIENTE, TOTALGRAVADA, TOTALIVA, FECHAPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE CODPRESUPUESTO = 41").Single());
             Assert.Equal(new object[] { 11000m, 10000m, 2m }, Base.Consultar("SELECT PRECIOVENTABRUTO, PRECIOVENTANETO, CANTIDAD FROM PRESUPUESTOVENTASDETALLE WHERE CODPRESUPUESTO = 41").Single());
             Assert.Equal(new object[] { 10m, 9000m, 0m }, Base.Consultar("SELECT NUMPRESUPUESTO, TOTALGRAVADA, TOTALIVA FROM PRESUPUESTOVENTAS WHERE CODPRESUPUESTO = 42").Single());
+        }
+    
+        [Fact]
+        public void Un_registro_enviado_otra_vez_se_responde_sin_guardarlo_dos_veces_ni_sus_detalles()
+        {
+            Ventas();
+            Pedidos();
+            Cobranzas();
+            string envio = "COBRANZAS|" + RECIBO_1001 + "!-\nVENTAS|" + VENTA_3001 + "!-\nPEDIDOS|" + PEDIDO_4001 + "!-";
+            string otraVez = "COBRANZAS|" + RECIBO_1001 + "¿44*4111*1*1*80*?!-\nVENTAS|" + VENTA_3001 + "¿23*7*500*1*?!-\nPEDIDOS|" + PEDIDO_4001 + "¿22*6*3000*3*0*?!-";
+            string[] respuestas = { "ENVIADOS_COBROS|1001", "ENVIADOS_VENTAS|3001", "ENVIADOS_PEDIDOS|4001" };
+
+            Assert.Equal(respuestas, Dispositivo.Enviar(envio, 3));
+            Assert.Equal(respuestas, Dispositivo.Enviar(otraVez, 3));
+
+            Assert.Equal(1, Base.Consultar("SELECT CODCOBRANZA FROM COBRANZAS WHERE NUMCOMPROBANTE = 1001").Count);
+            Assert.Equal(100m, Dato("SELECT SALDOCUOTA FROM FACTURACOBRAR WHERE CODVENTA = 10"));
+            Assert.Empty(Base.Consultar("SELECT CODCOBRANZA FROM TARJETA"));
+            Assert.Equal(1, Base.Consultar("SELECT CODVENTA FROM VENTAS WHERE NUMVENTA = '3001'").Count);
+            Assert.Equal(2, Base.Consultar("SELECT CODPRODUCTO FROM VENTASDETALLE WHERE CODVENTA = 21").Count);
+            Assert.Equal(2, Base.Consultar("SELECT CODPRESUPUESTO FROM PRESUPUESTOVENTAS").Count);
+            Assert.Equal(1, Base.Consultar("SELECT CODPRODUCTO FROM PRESUPUESTOVENTASDETALLE").Count);
+        }
+
+        [Fact]
+        public void Cobranzas_termina_sin_responder_ante_un_tipo_desconocido()
+        {
+            Cobranzas();
+
+            string[] r = Dispositivo.Enviar("COBRANZAS|" + RECIBO_1001 + "¿9x*?!-\nCOBRANZAS|!-", 1);
+
+            Assert.Equal(new[] { "ENVIADOS_COBROS|" }, r);
+            Assert.Equal(501m, Dato("SELECT CODCOBRANZA FROM COBRANZAS WHERE NUMCOMPROBANTE = 1001"));
+        }
+
+        [Fact]
+        public void Pedidos_no_guarda_nada_de_un_pedido_con_un_numero_no_valido()
+        {
+            Pedidos();
+
+            string[] r = Dispositivo.Enviar("PEDIDOS|" + PEDIDO_4001 + PEDIDO_4002.Replace("*9*1*", "*9x*1*") + "!-", 1);
+
+            Assert.Equal(new[] { "ENVIADOS_PEDIDOS|4001" }, r);
+            Assert.Equal(2, Base.Consultar("SELECT CODPRESUPUESTO FROM PRESUPUESTOVENTAS").Count);
+            Assert.Equal(new object[] { 41m, 5m }, Base.Consultar("SELECT CODPRESUPUESTO, CODPRODUCTO FROM PRESUPUESTOVENTASDETALLE").Single());
         }
     }
 }
