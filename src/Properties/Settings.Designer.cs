@@ -18,14 +18,11 @@ namespace TCP___Dalnolix.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("8000")]
         public int Puerto {
             get {
                 return ((int)(this["Puerto"]));
-            }
-            set {
-                this["Puerto"] = value;
             }
         }
     }

@@ -29,17 +29,22 @@ namespace TCP___Dalnolix.Tests
             sqlServer.StandardOutput.ReadLine();
 
             programa = Iniciar("mono", "\"TCP - Dalnolix.exe\"", carpeta);
-            for (int i = 0; i < 100 && !Escuchando(); i++) { Thread.Sleep(100); }
+            Esperar(PUERTO);
         }
 
-        static Process Iniciar(string comando, string argumentos, string carpeta)
+        public static void Esperar(int puerto)
+        {
+            for (int i = 0; i < 100 && !Escuchando(puerto); i++) { Thread.Sleep(100); }
+        }
+
+        public static Process Iniciar(string comando, string argumentos, string carpeta)
         {
             return Process.Start(new ProcessStartInfo(comando, argumentos) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = carpeta });
         }
 
-        static bool Escuchando()
+        static bool Escuchando(int puerto)
         {
-            try { using (new TcpClient("127.0.0.1", PUERTO)) { return true; } }
+            try { using (new TcpClient("127.0.0.1", puerto)) { return true; } }
             catch (SocketException) { return false; }
         }
 
@@ -56,9 +61,9 @@ namespace TCP___Dalnolix.Tests
     // lo que un dispositivo y la base ven
     public static class Dispositivo
     {
-        public static string[] Enviar(string linea, int respuestas)
+        public static string[] Enviar(string linea, int respuestas, int puerto = Entorno.PUERTO)
         {
-            using (TcpClient cliente = new TcpClient("127.0.0.1", Entorno.PUERTO))
+            using (TcpClient cliente = new TcpClient("127.0.0.1", puerto))
             {
                 cliente.ReceiveTimeout = 30000;
                 NetworkStream flujo = cliente.GetStream();
