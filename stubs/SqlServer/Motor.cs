@@ -45,7 +45,7 @@ namespace SqlServer
         static readonly CultureInfo INV = CultureInfo.InvariantCulture;
         // las fechas se guardan como texto 'aaaa-mm-ddThh:mm:ss.fff', que ordena bien y no se confunde con una fecha del programa
         const string ISO = @"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}$";
-        static readonly string[] INICIOS = { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "CREATE", "DROP", "ALTER", "GO" };
+        static readonly string[] INICIOS = { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "CREATE" };
         readonly SqliteConnection sqlite = new SqliteConnection("Data Source=:memory:");
         readonly Dictionary<string, byte> escalas = new Dictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
 
@@ -57,7 +57,6 @@ namespace SqlServer
             sqlite.CreateFunction("MONTH", (object v) => Fecha(v)?.Month);
             sqlite.CreateFunction("DAY", (object v) => Fecha(v)?.Day);
             sqlite.CreateFunction("FECHA_SQL", (object v) => v is string s ? FechaCliente(s) ?? s : Nulo(v));
-            sqlite.CreateFunction("CONVERTIR", (string tipo, object v) => Convertir(tipo, Nulo(v), 0));
             sqlite.CreateFunction("CONVERTIR", (string tipo, object v, long estilo) => Convertir(tipo, Nulo(v), estilo));
         }
 
@@ -67,7 +66,7 @@ namespace SqlServer
             Dictionary<string, Variable> variables = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, object> p in parametros)
             {
-                variables[p.Key] = new Variable { Tipo = "NVARCHAR", Valor = p.Value is string s ? ValorTexto(s) : p.Value is DateTime f ? Iso(f) : p.Value is decimal d ? (double)d : p.Value };
+                variables[p.Key] = new Variable { Tipo = "NVARCHAR", Valor = p.Value == null ? null : ValorTexto((string)p.Value) };
             }
             lock (sqlite)
             {
@@ -90,7 +89,6 @@ namespace SqlServer
         Resultado Ejecutar(List<Token> t, Dictionary<string, Variable> variables)
         {
             string inicio = t[0].Mayus;
-            if (inicio == "GO") { return null; }
             if (inicio == "DECLARE")
             {
                 // DECLARE @a [AS] tipo[(n[,m])], @b ...
@@ -111,7 +109,7 @@ namespace SqlServer
             }
             if (inicio == "SET")
             {
-                if (t.Count < 3 || t[1].Clase != Clase.Variable) { return null; } // SET NOCOUNT ON, SET DATEFORMAT...
+                if (t.Count < 3 || t[1].Clase != Clase.Variable) { return null; } // SET de opciones: nada que hacer
                 Variable v;
                 if (!variables.TryGetValue(t[1].Valor, out v)) { throw new InvalidOperationException("Must declare the scalar variable \"" + t[1].Valor + "\"."); }
                 using (SqliteCommand cmd = Comando("SELECT " + Traducir(t.Skip(3).ToList(), variables), variables))
@@ -436,9 +434,9 @@ namespace SqlServer
         {
             if (v == null) { return null; }
             Match largo = Regex.Match(tipo, @"\((\d+)(?:,(\d+))?\)");
-            if (tipo.StartsWith("NUMERIC") || tipo.StartsWith("DECIMAL") || tipo.Contains("INT") || tipo == "MONEY" || tipo == "FLOAT")
+            if (tipo.StartsWith("NUMERIC") || tipo.StartsWith("DECIMAL"))
             {
-                int escala = tipo.Contains("INT") ? 0 : largo.Groups[2].Success ? int.Parse(largo.Groups[2].Value) : tipo == "MONEY" ? 4 : tipo == "FLOAT" ? 28 : 0;
+                int escala = largo.Groups[2].Success ? int.Parse(largo.Groups[2].Value) : 0;
                 decimal d = Math.Round(Numero(v).Value, escala, MidpointRounding.AwayFromZero);
                 return escala == 0 ? (object)(long)d : (double)d;
             }
@@ -460,8 +458,7 @@ namespace SqlServer
                 DateTime? f = v is string s && Regex.IsMatch(s, ISO) ? Fecha(v) : null;
                 if (f != null)
                 {
-                    v = estilo == 103 ? f.Value.ToString("dd/MM/yyyy", INV) : estilo == 108 ? f.Value.ToString("HH:mm:ss", INV)
-                      : estilo == 120 ? f.Value.ToString("yyyy-MM-dd HH:mm:ss", INV) : f.Value.ToString("MMM dd yyyy  h:mmtt", INV);
+                    v = f.Value.ToString(estilo == 103 ? "dd/MM/yyyy" : "HH:mm:ss", INV); // estilos 103 y 108
                 }
             }
             return AlTipo(v, tipo);

@@ -296,69 +296,28 @@ namespace SqlServer
         public byte[] Bytes(int n) { Pos += n; return datos.Skip(Pos - n).Take(n).ToArray(); }
         public string Texto(int bytes) { Pos += bytes; return Encoding.Unicode.GetString(datos, Pos - bytes, bytes); }
 
-        // TYPE_INFO y valor de un parametro RPC
+        // TYPE_INFO y valor de un parametro RPC: el programa solo manda textos (nvarchar, o ntext si es largo)
         public object Valor()
         {
             int tipo = Byte();
-            switch (tipo)
+            if (tipo == 0x63)
             {
-                case 0xE7: case 0xA7: case 0xEF: case 0xAF:
-                    {
-                        bool unicode = tipo == 0xE7 || tipo == 0xEF;
-                        int maximo = UShort(); Bytes(5);
-                        byte[] b;
-                        if (maximo == 0xFFFF)
-                        {
-                            if (BitConverter.ToUInt64(datos, Pos) == ulong.MaxValue) { Pos += 8; return null; }
-                            Pos += 8;
-                            MemoryStream ms = new MemoryStream();
-                            for (int n = Int(); n != 0; n = Int()) { ms.Write(Bytes(n)); }
-                            b = ms.ToArray();
-                        }
-                        else
-                        {
-                            int n = UShort();
-                            if (n == 0xFFFF) { return null; }
-                            b = Bytes(n);
-                        }
-                        return unicode ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
-                    }
-                case 0x63: case 0x23:
-                    {
-                        Int(); Bytes(5);
-                        int n = Int();
-                        if (n < 0) { return null; }
-                        return tipo == 0x63 ? Encoding.Unicode.GetString(Bytes(n)) : Encoding.Latin1.GetString(Bytes(n));
-                    }
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E:
-                    {
-                        Byte();
-                        int n = Byte();
-                        if (n == 0) { return null; }
-                        byte[] b = Bytes(n);
-                        if (tipo == 0x6D) { return n == 4 ? BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0); }
-                        if (tipo == 0x6F)
-                        {
-                            DateTime dia = new DateTime(1900, 1, 1);
-                            return n == 4 ? dia.AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                                          : dia.AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(BitConverter.ToUInt32(b, 4) / 0.3);
-                        }
-                        if (tipo == 0x6E) { return (n == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4)) / 10000m; }
-                        return n == 1 ? b[0] : n == 2 ? BitConverter.ToInt16(b, 0) : n == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
-                    }
-                case 0x6A: case 0x6C:
-                    {
-                        Byte(); Byte(); int escala = Byte();
-                        int n = Byte();
-                        if (n == 0) { return null; }
-                        int signo = Byte();
-                        decimal d = (decimal)new System.Numerics.BigInteger(Bytes(n - 1).Concat(new byte[] { 0 }).ToArray());
-                        d /= (decimal)Math.Pow(10, escala);
-                        return signo == 1 ? d : -d;
-                    }
-                default:
-                    throw new NotSupportedException("tipo de parametro no soportado: 0x" + tipo.ToString("X2"));
+                Int(); Bytes(5);
+                int largo = Int();
+                return largo < 0 ? null : Texto(largo);
             }
+            if (tipo != 0xE7) { throw new NotSupportedException("tipo de parametro no soportado: 0x" + tipo.ToString("X2")); }
+            int maximo = UShort(); Bytes(5);
+            if (maximo != 0xFFFF)
+            {
+                int n = UShort();
+                return n == 0xFFFF ? null : Texto(n);
+            }
+            if (BitConverter.ToUInt64(datos, Pos) == ulong.MaxValue) { Pos += 8; return null; }
+            Pos += 8;
+            StringBuilder sb = new StringBuilder();
+            for (int n = Int(); n != 0; n = Int()) { sb.Append(Texto(n)); }
+            return sb.ToString();
         }
     }
 }
