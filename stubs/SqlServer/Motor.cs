@@ -141,7 +141,7 @@ namespace SqlServer
                 }
                 r.Filas = cmd.ExecuteNonQuery();
                 if (inicio == "CREATE") { RegistrarEscalas(t); }
-                r.Comando = inicio == "INSERT" ? 0xC3 : inicio == "UPDATE" ? 0xC5 : inicio == "DELETE" ? 0xC4 : 0xC6;
+                r.Comando = inicio == "INSERT" ? 0xC3 : inicio == "UPDATE" ? 0xC5 : 0xC4;
                 return inicio == "INSERT" || inicio == "UPDATE" || inicio == "DELETE" ? r : null;
             }
         }
@@ -300,7 +300,7 @@ namespace SqlServer
         static string Traducir(List<Token> t, Dictionary<string, Variable> variables)
         {
             StringBuilder sb = new StringBuilder();
-            Stack<int> parentesis = new Stack<int>();
+            int nivelActual = 0;
             Dictionary<int, string> limites = new Dictionary<int, string>();
             HashSet<int> fechas = new HashSet<int>();
             Func<Token, bool> esTexto = k => k != null && (k.Clase == Clase.Texto ||
@@ -328,7 +328,7 @@ namespace SqlServer
                             int j = i + 2;
                             for (int nivel = 0; nivel > 0 || !t[j].Es(","); j++) { tipo += t[j].Valor; nivel += t[j].Es("(") ? 1 : t[j].Es(")") ? -1 : 0; }
                             salida = "CONVERTIR('" + tipo.ToUpperInvariant() + "',";
-                            parentesis.Push(parentesis.Count);
+                            nivelActual++;
                             i = j;
                         }
                         else if (k.Es("SELECT"))
@@ -338,7 +338,7 @@ namespace SqlServer
                             if (j < t.Count && t[j].Es("TOP"))
                             {
                                 bool conParentesis = t[j + 1].Es("(");
-                                limites[parentesis.Count] = " LIMIT " + t[conParentesis ? j + 2 : j + 1].Valor;
+                                limites[nivelActual] = " LIMIT " + t[conParentesis ? j + 2 : j + 1].Valor;
                                 j += conParentesis ? 4 : 2;
                             }
                             i = j - 1;
@@ -348,18 +348,18 @@ namespace SqlServer
                         salida = k.Valor;
                         if (k.Es("+") && (esTexto(t.ElementAtOrDefault(i - 1)) || esTexto(t.ElementAtOrDefault(i + 1)))) { salida = "||"; }
                         else if (k.Es("/")) { salida = "* 1.0 /"; }
-                        else if (k.Es("(")) { parentesis.Push(parentesis.Count); }
+                        else if (k.Es("(")) { nivelActual++; }
                         else if ("=<>!".Contains(k.Valor[0]) && t.ElementAtOrDefault(i + 1)?.Es("(") == true && t.ElementAtOrDefault(i + 2)?.Es("SELECT") == true)
                         {
                             // columna comparada con una subconsulta: un texto con fecha del programa pasa a fecha
                             salida += " FECHA_SQL(";
-                            fechas.Add(parentesis.Count + 1);
+                            fechas.Add(nivelActual + 1);
                         }
                         else if (k.Es(")"))
                         {
-                            int nivel = parentesis.Count;
+                            int nivel = nivelActual;
                             if (limites.TryGetValue(nivel, out string limite)) { sb.Append(limite); limites.Remove(nivel); }
-                            if (parentesis.Count > 0) { parentesis.Pop(); }
+                            if (nivelActual > 0) { nivelActual--; }
                             if (fechas.Remove(nivel)) { salida += ")"; }
                         }
                         break;
@@ -375,11 +375,9 @@ namespace SqlServer
 
         static object Nulo(object v) { return v == null || v is DBNull ? null : v; }
 
-        // un texto que llega del programa: fecha dd/mm/aaaa (o aaaa-dd-mm), entero, o texto
+        // un texto que llega del programa: entero o texto (las fechas pasan a fecha al usarlas, en Comando)
         static object ValorTexto(string s)
         {
-            string fecha = FechaCliente(s);
-            if (fecha != null) { return fecha; }
             long n;
             if (Regex.IsMatch(s, @"^-?(0|[1-9]\d{0,17})$") && long.TryParse(s, NumberStyles.AllowLeadingSign, INV, out n)) { return n; }
             return s;
