@@ -162,7 +162,7 @@ namespace TCP___Dalnolix
                 String _nombreArchivo = _rutaDeTrabajo + "ERROR_" + DateTime.Now.ToString().Replace("/",".").Replace(":",".") + ".txt";
                 try
                 {
-                    File.WriteAllText(_nombreArchivo, _texto);
+                    File.AppendAllText(_nombreArchivo, _texto);
                 }
                 catch (Exception)
                 {

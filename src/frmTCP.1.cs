@@ -106,12 +106,15 @@ namespace TCP___Dalnolix
                     case "CUENTAS": SincronizarCuentas_Proceso(); break;
                     case "CLIENTES": SincronizarClientes_Proceso(); break;
                     case "PLANILLA": SincronizarPlanilla_Proceso(); break;
-                    default: EscribirTXT_titulado3("ERROR_", "Trabajo desconocido: " + trabajo, linea, "AtenderSolicitud()"); break;
+                    default: throw new InvalidOperationException("Trabajo desconocido: " + trabajo);
                 }
             }
             catch (Exception ex)
             {
                 EscribirTXT_titulado3("ERROR_", ex.Message, linea, "AtenderSolicitud()");
+                STR_TIPO_RESPUESTA = "ERROR";
+                STR_RESPUESTA = ex.Message;
+                ResponderDebidamente();
             }
         }
 

@@ -45,7 +45,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desMEDIDA"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -54,6 +54,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarUnidadMedidas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "INSERTAR_UNIDADMEDIDA";
                 ResponderDebidamente();
@@ -113,7 +114,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desMEDIDA"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -122,6 +123,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, CambioEnClavePrimaria, "SincronizarUnidadMedidas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_UNIDADMEDIDA";
@@ -144,7 +146,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desMEDIDA"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -153,6 +155,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarUnidadMedidas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_UNIDADMEDIDA";
                 ResponderDebidamente();
@@ -192,7 +195,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desESTADOPRODUCTO"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -201,6 +204,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarEstadoProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "INSERTAR_ESTADOPRODUCTOS";
                 ResponderDebidamente();
@@ -260,7 +264,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desESTADOPRODUCTO"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -269,6 +273,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, CambioEnClavePrimaria, "SincronizarEstadoProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_ESTADOPRODUCTOS";
@@ -291,7 +296,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desESTADOPRODUCTO"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -300,6 +305,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarEstadoProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_ESTADOPRODUCTOS";
                 ResponderDebidamente();
@@ -339,7 +345,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desTIPONOTIFICACION"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -348,6 +354,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarTipoNotificaciones_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "INSERTAR_TIPONOTIFICACIONES";
                 ResponderDebidamente();
@@ -407,7 +414,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desTIPONOTIFICACION"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -416,6 +423,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, CambioEnClavePrimaria, "SincronizarTipoNotificaciones_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_TIPONOTIFICACIONES";
@@ -438,7 +446,7 @@ namespace TCP___Dalnolix
                         R[2] = lector["desTIPONOTIFICACION"].ToString().Trim();
                         R[3] = lector["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += R[0].Replace("*", "-") + "*" + R[1].Replace("*", "-") + "*" + R[2].Replace("*", "-") + "*" + R[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += R[0].Replace("*", "-").Replace("?", "-") + "*" + R[1].Replace("*", "-").Replace("?", "-") + "*" + R[2].Replace("*", "-").Replace("?", "-") + "*" + R[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     lector.Close();
                     con.Close();
@@ -447,6 +455,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarTipoNotificaciones_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_TIPONOTIFICACIONES";
                 ResponderDebidamente();
@@ -502,6 +511,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarCuentas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "INSERTAR_CUENTAS";
                 ResponderDebidamente();
@@ -556,9 +566,9 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarCuentas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "INSERTAR_CUENTAS";
-                ResponderDebidamente();
                 ResponderDebidamente();
             }
 

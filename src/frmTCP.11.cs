@@ -127,15 +127,15 @@ namespace TCP___Dalnolix
                         vector[45] = dataReader["gps_longitud"].ToString().Trim();
                         vector[46] = dataReader["fecgracenso"].ToString().Trim();
 
-                        STR_RESPUESTA += vector[0].Replace("*", "-") + "*" + vector[1].Replace("*", "-") + "*" + vector[2].Replace("*", "-") + "*" + vector[3].Replace("*", "-") + "*"
-                                        + vector[4].Replace("*", "-") + "*" + vector[5].Replace("*", "-") + "*" + vector[6].Replace("*", "-") + "*" + vector[7].Replace("*", "-") + "*" + vector[8].Replace("*", "-") + "*" + vector[9].Replace("*", "-") + "*"
-                                        + vector[10].Replace("*", "-") + "*" + vector[11].Replace("*", "-") + "*" + vector[12].Replace("*", "-") + "*" + vector[13].Replace("*", "-") + "*" + vector[14].Replace("*", "-") + "*" + vector[15].Replace("*", "-") + "*"
-                                        + vector[16].Replace("*", "-") + "*" + vector[17].Replace("*", "-") + "*" + vector[18].Replace("*", "-") + "*" + vector[19].Replace("*", "-") + "*" + vector[20].Replace("*", "-") + "*" + vector[21].Replace("*", "-") + "*"
-                                        + vector[22].Replace("*", "-") + "*" + vector[23].Replace("*", "-") + "*" + vector[24].Replace("*", "-") + "*" + vector[25].Replace("*", "-") + "*" + vector[26].Replace("*", "-") + "*" + vector[27].Replace("*", "-") + "*"
-                                        + vector[28].Replace("*", "-") + "*" + vector[29].Replace("*", "-") + "*" + vector[30].Replace("*", "-") + "*" + vector[31].Replace("*", "-") + "*" + vector[32].Replace("*", "-") + "*" + vector[33].Replace("*", "-") + "*"
-                                        + vector[34].Replace("*", "-") + "*" + vector[35].Replace("*", "-") + "*" + vector[36].Replace("*", "-") + "*" + vector[37].Replace("*", "-") + "*" + vector[38].Replace("*", "-") + "*" + vector[39].Replace("*", "-") + "*"
-                                        + vector[40].Replace("*", "-") + "*" + vector[41].Replace("*", "-") + "*" + vector[42].Replace("*", "-") + "*" + vector[43].Replace("*", "-") + "*"
-                                        + vector[44].Replace("*", "-") + "*" + vector[45].Replace("*", "-") + "*" + vector[46].Replace("*", "-") + "?";
+                        STR_RESPUESTA += vector[0].Replace("*", "-").Replace("?", "-") + "*" + vector[1].Replace("*", "-").Replace("?", "-") + "*" + vector[2].Replace("*", "-").Replace("?", "-") + "*" + vector[3].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[4].Replace("*", "-").Replace("?", "-") + "*" + vector[5].Replace("*", "-").Replace("?", "-") + "*" + vector[6].Replace("*", "-").Replace("?", "-") + "*" + vector[7].Replace("*", "-").Replace("?", "-") + "*" + vector[8].Replace("*", "-").Replace("?", "-") + "*" + vector[9].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[10].Replace("*", "-").Replace("?", "-") + "*" + vector[11].Replace("*", "-").Replace("?", "-") + "*" + vector[12].Replace("*", "-").Replace("?", "-") + "*" + vector[13].Replace("*", "-").Replace("?", "-") + "*" + vector[14].Replace("*", "-").Replace("?", "-") + "*" + vector[15].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[16].Replace("*", "-").Replace("?", "-") + "*" + vector[17].Replace("*", "-").Replace("?", "-") + "*" + vector[18].Replace("*", "-").Replace("?", "-") + "*" + vector[19].Replace("*", "-").Replace("?", "-") + "*" + vector[20].Replace("*", "-").Replace("?", "-") + "*" + vector[21].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[22].Replace("*", "-").Replace("?", "-") + "*" + vector[23].Replace("*", "-").Replace("?", "-") + "*" + vector[24].Replace("*", "-").Replace("?", "-") + "*" + vector[25].Replace("*", "-").Replace("?", "-") + "*" + vector[26].Replace("*", "-").Replace("?", "-") + "*" + vector[27].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[28].Replace("*", "-").Replace("?", "-") + "*" + vector[29].Replace("*", "-").Replace("?", "-") + "*" + vector[30].Replace("*", "-").Replace("?", "-") + "*" + vector[31].Replace("*", "-").Replace("?", "-") + "*" + vector[32].Replace("*", "-").Replace("?", "-") + "*" + vector[33].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[34].Replace("*", "-").Replace("?", "-") + "*" + vector[35].Replace("*", "-").Replace("?", "-") + "*" + vector[36].Replace("*", "-").Replace("?", "-") + "*" + vector[37].Replace("*", "-").Replace("?", "-") + "*" + vector[38].Replace("*", "-").Replace("?", "-") + "*" + vector[39].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[40].Replace("*", "-").Replace("?", "-") + "*" + vector[41].Replace("*", "-").Replace("?", "-") + "*" + vector[42].Replace("*", "-").Replace("?", "-") + "*" + vector[43].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[44].Replace("*", "-").Replace("?", "-") + "*" + vector[45].Replace("*", "-").Replace("?", "-") + "*" + vector[46].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dataReader.Close();
                     con.Close();
@@ -145,6 +145,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarClientes_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_CLIENTES";
@@ -282,15 +283,15 @@ namespace TCP___Dalnolix
                         vector[45] = dataReader["gps_longitud"].ToString().Trim();
                         vector[46] = dataReader["fecgracenso"].ToString().Trim();
 
-                        STR_RESPUESTA += vector[0].Replace("*", "-") + "*" + vector[1].Replace("*", "-") + "*" + vector[2].Replace("*", "-") + "*" + vector[3].Replace("*", "-") + "*"
-                                        + vector[4].Replace("*", "-") + "*" + vector[5].Replace("*", "-") + "*" + vector[6].Replace("*", "-") + "*" + vector[7].Replace("*", "-") + "*" + vector[8].Replace("*", "-") + "*" + vector[9].Replace("*", "-") + "*"
-                                        + vector[10].Replace("*", "-") + "*" + vector[11].Replace("*", "-") + "*" + vector[12].Replace("*", "-") + "*" + vector[13].Replace("*", "-") + "*" + vector[14].Replace("*", "-") + "*" + vector[15].Replace("*", "-") + "*"
-                                        + vector[16].Replace("*", "-") + "*" + vector[17].Replace("*", "-") + "*" + vector[18].Replace("*", "-") + "*" + vector[19].Replace("*", "-") + "*" + vector[20].Replace("*", "-") + "*" + vector[21].Replace("*", "-") + "*"
-                                        + vector[22].Replace("*", "-") + "*" + vector[23].Replace("*", "-") + "*" + vector[24].Replace("*", "-") + "*" + vector[25].Replace("*", "-") + "*" + vector[26].Replace("*", "-") + "*" + vector[27].Replace("*", "-") + "*"
-                                        + vector[28].Replace("*", "-") + "*" + vector[29].Replace("*", "-") + "*" + vector[30].Replace("*", "-") + "*" + vector[31].Replace("*", "-") + "*" + vector[32].Replace("*", "-") + "*" + vector[33].Replace("*", "-") + "*"
-                                        + vector[34].Replace("*", "-") + "*" + vector[35].Replace("*", "-") + "*" + vector[36].Replace("*", "-") + "*" + vector[37].Replace("*", "-") + "*" + vector[38].Replace("*", "-") + "*" + vector[39].Replace("*", "-") + "*"
-                                        + vector[40].Replace("*", "-") + "*" + vector[41].Replace("*", "-") + "*" + vector[42].Replace("*", "-") + "*" + vector[43].Replace("*", "-") + "*"
-                                        + vector[44].Replace("*", "-") + "*" + vector[45].Replace("*", "-") + "*" + vector[46].Replace("*", "-") + "?";
+                        STR_RESPUESTA += vector[0].Replace("*", "-").Replace("?", "-") + "*" + vector[1].Replace("*", "-").Replace("?", "-") + "*" + vector[2].Replace("*", "-").Replace("?", "-") + "*" + vector[3].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[4].Replace("*", "-").Replace("?", "-") + "*" + vector[5].Replace("*", "-").Replace("?", "-") + "*" + vector[6].Replace("*", "-").Replace("?", "-") + "*" + vector[7].Replace("*", "-").Replace("?", "-") + "*" + vector[8].Replace("*", "-").Replace("?", "-") + "*" + vector[9].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[10].Replace("*", "-").Replace("?", "-") + "*" + vector[11].Replace("*", "-").Replace("?", "-") + "*" + vector[12].Replace("*", "-").Replace("?", "-") + "*" + vector[13].Replace("*", "-").Replace("?", "-") + "*" + vector[14].Replace("*", "-").Replace("?", "-") + "*" + vector[15].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[16].Replace("*", "-").Replace("?", "-") + "*" + vector[17].Replace("*", "-").Replace("?", "-") + "*" + vector[18].Replace("*", "-").Replace("?", "-") + "*" + vector[19].Replace("*", "-").Replace("?", "-") + "*" + vector[20].Replace("*", "-").Replace("?", "-") + "*" + vector[21].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[22].Replace("*", "-").Replace("?", "-") + "*" + vector[23].Replace("*", "-").Replace("?", "-") + "*" + vector[24].Replace("*", "-").Replace("?", "-") + "*" + vector[25].Replace("*", "-").Replace("?", "-") + "*" + vector[26].Replace("*", "-").Replace("?", "-") + "*" + vector[27].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[28].Replace("*", "-").Replace("?", "-") + "*" + vector[29].Replace("*", "-").Replace("?", "-") + "*" + vector[30].Replace("*", "-").Replace("?", "-") + "*" + vector[31].Replace("*", "-").Replace("?", "-") + "*" + vector[32].Replace("*", "-").Replace("?", "-") + "*" + vector[33].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[34].Replace("*", "-").Replace("?", "-") + "*" + vector[35].Replace("*", "-").Replace("?", "-") + "*" + vector[36].Replace("*", "-").Replace("?", "-") + "*" + vector[37].Replace("*", "-").Replace("?", "-") + "*" + vector[38].Replace("*", "-").Replace("?", "-") + "*" + vector[39].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[40].Replace("*", "-").Replace("?", "-") + "*" + vector[41].Replace("*", "-").Replace("?", "-") + "*" + vector[42].Replace("*", "-").Replace("?", "-") + "*" + vector[43].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[44].Replace("*", "-").Replace("?", "-") + "*" + vector[45].Replace("*", "-").Replace("?", "-") + "*" + vector[46].Replace("*", "-").Replace("?", "-") + "?";
                     }
 
                     dataReader.Close();
@@ -300,6 +301,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA_2, "SincronizarClientes_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 STR_TIPO_RESPUESTA = "INSERTAR_CLIENTES";
                 ResponderDebidamente();
@@ -388,15 +390,15 @@ namespace TCP___Dalnolix
                         vector[45] = dataReader["gps_longitud"].ToString().Trim();
                         vector[46] = dataReader["fecgracenso"].ToString().Trim();
 
-                        STR_RESPUESTA += vector[0].Replace("*", "-") + "*" + vector[1].Replace("*", "-") + "*" + vector[2].Replace("*", "-") + "*" + vector[3].Replace("*", "-") + "*"
-                                        + vector[4].Replace("*", "-") + "*" + vector[5].Replace("*", "-") + "*" + vector[6].Replace("*", "-") + "*" + vector[7].Replace("*", "-") + "*" + vector[8].Replace("*", "-") + "*" + vector[9].Replace("*", "-") + "*"
-                                        + vector[10].Replace("*", "-") + "*" + vector[11].Replace("*", "-") + "*" + vector[12].Replace("*", "-") + "*" + vector[13].Replace("*", "-") + "*" + vector[14].Replace("*", "-") + "*" + vector[15].Replace("*", "-") + "*"
-                                        + vector[16].Replace("*", "-") + "*" + vector[17].Replace("*", "-") + "*" + vector[18].Replace("*", "-") + "*" + vector[19].Replace("*", "-") + "*" + vector[20].Replace("*", "-") + "*" + vector[21].Replace("*", "-") + "*"
-                                        + vector[22].Replace("*", "-") + "*" + vector[23].Replace("*", "-") + "*" + vector[24].Replace("*", "-") + "*" + vector[25].Replace("*", "-") + "*" + vector[26].Replace("*", "-") + "*" + vector[27].Replace("*", "-") + "*"
-                                        + vector[28].Replace("*", "-") + "*" + vector[29].Replace("*", "-") + "*" + vector[30].Replace("*", "-") + "*" + vector[31].Replace("*", "-") + "*" + vector[32].Replace("*", "-") + "*" + vector[33].Replace("*", "-") + "*"
-                                        + vector[34].Replace("*", "-") + "*" + vector[35].Replace("*", "-") + "*" + vector[36].Replace("*", "-") + "*" + vector[37].Replace("*", "-") + "*" + vector[38].Replace("*", "-") + "*" + vector[39].Replace("*", "-") + "*"
-                                        + vector[40].Replace("*", "-") + "*" + vector[41].Replace("*", "-") + "*" + vector[42].Replace("*", "-") + "*" + vector[43].Replace("*", "-") + "*"
-                                        + vector[44].Replace("*", "-") + "*" + vector[45].Replace("*", "-") + "*" + vector[46].Replace("*", "-") + "?";
+                        STR_RESPUESTA += vector[0].Replace("*", "-").Replace("?", "-") + "*" + vector[1].Replace("*", "-").Replace("?", "-") + "*" + vector[2].Replace("*", "-").Replace("?", "-") + "*" + vector[3].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[4].Replace("*", "-").Replace("?", "-") + "*" + vector[5].Replace("*", "-").Replace("?", "-") + "*" + vector[6].Replace("*", "-").Replace("?", "-") + "*" + vector[7].Replace("*", "-").Replace("?", "-") + "*" + vector[8].Replace("*", "-").Replace("?", "-") + "*" + vector[9].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[10].Replace("*", "-").Replace("?", "-") + "*" + vector[11].Replace("*", "-").Replace("?", "-") + "*" + vector[12].Replace("*", "-").Replace("?", "-") + "*" + vector[13].Replace("*", "-").Replace("?", "-") + "*" + vector[14].Replace("*", "-").Replace("?", "-") + "*" + vector[15].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[16].Replace("*", "-").Replace("?", "-") + "*" + vector[17].Replace("*", "-").Replace("?", "-") + "*" + vector[18].Replace("*", "-").Replace("?", "-") + "*" + vector[19].Replace("*", "-").Replace("?", "-") + "*" + vector[20].Replace("*", "-").Replace("?", "-") + "*" + vector[21].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[22].Replace("*", "-").Replace("?", "-") + "*" + vector[23].Replace("*", "-").Replace("?", "-") + "*" + vector[24].Replace("*", "-").Replace("?", "-") + "*" + vector[25].Replace("*", "-").Replace("?", "-") + "*" + vector[26].Replace("*", "-").Replace("?", "-") + "*" + vector[27].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[28].Replace("*", "-").Replace("?", "-") + "*" + vector[29].Replace("*", "-").Replace("?", "-") + "*" + vector[30].Replace("*", "-").Replace("?", "-") + "*" + vector[31].Replace("*", "-").Replace("?", "-") + "*" + vector[32].Replace("*", "-").Replace("?", "-") + "*" + vector[33].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[34].Replace("*", "-").Replace("?", "-") + "*" + vector[35].Replace("*", "-").Replace("?", "-") + "*" + vector[36].Replace("*", "-").Replace("?", "-") + "*" + vector[37].Replace("*", "-").Replace("?", "-") + "*" + vector[38].Replace("*", "-").Replace("?", "-") + "*" + vector[39].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[40].Replace("*", "-").Replace("?", "-") + "*" + vector[41].Replace("*", "-").Replace("?", "-") + "*" + vector[42].Replace("*", "-").Replace("?", "-") + "*" + vector[43].Replace("*", "-").Replace("?", "-") + "*"
+                                        + vector[44].Replace("*", "-").Replace("?", "-") + "*" + vector[45].Replace("*", "-").Replace("?", "-") + "*" + vector[46].Replace("*", "-").Replace("?", "-") + "?";
                     }
 
                     dataReader.Close();
@@ -406,6 +408,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarClientes_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_CLIENTES";

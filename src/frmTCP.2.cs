@@ -149,7 +149,7 @@ namespace TCP___Dalnolix
                                     AgregarParametro(INSERTAR_COBRANZA, "@13", ARR_CAMPOS_RECIBOS[12]);
                                     if (INSERTAR_COBRANZA.ExecuteNonQuery() > 0)
                                     {
-                                        if (!STR_RESPUESTA.Contains(ARR_CAMPOS_RECIBOS[1] + "*")) { STR_RESPUESTA = STR_RESPUESTA + ARR_CAMPOS_RECIBOS[1] + "*"; }
+                                        if (!("*" + STR_RESPUESTA).Contains("*" + ARR_CAMPOS_RECIBOS[1] + "*")) { STR_RESPUESTA = STR_RESPUESTA + ARR_CAMPOS_RECIBOS[1] + "*"; }
                                         if (INT_CURSOR_ULTIMO_CODIGO == 0)
                                         {
                                             SQL_COBRANZAS_UPDATE = SQL_COBRANZAS_UPDATE + "UPDATE NUMERORECIBO SET ULTIMO = ULTIMO + 1, FECGRA = GETDATE() WHERE CODCOBRADOR = @1 AND CODCOMPROBANTE = 19";
@@ -160,8 +160,7 @@ namespace TCP___Dalnolix
                                         }
                                         if (INT_CURSOR_ULTIMO_CODIGO == 0)
                                         {
-                                            SqlCommand ULTIMO_CODIGO = new SqlCommand("SELECT MAX(CODCOBRANZA) FROM COBRANZAS", con);
-                                            INT_CURSOR_ULTIMO_CODIGO = Convert.ToInt32(ULTIMO_CODIGO.ExecuteScalar());
+                                            INT_CURSOR_ULTIMO_CODIGO = Convert.ToInt32(COMANDO_COBRO_YA_SINCRONIZADO.ExecuteScalar());
                                         }
                                         STR_SQL_CAJAFACTURASCREDITO = STR_SQL_CAJAFACTURASCREDITO +
                                         "INSERT INTO CAJAFACTURASCREDITO(CODCOBRANZA, MON_CODMONEDA, CODFORCOBRO) " +
@@ -210,6 +209,7 @@ namespace TCP___Dalnolix
                             }
                             catch (Exception exc)
                             {
+                                if (INT_CURSOR_ULTIMO_CODIGO == 0) { BOO_RECIBOS_NUEVOS = false; }
                                 EscribirTXT_titulado3(
                                     "ERROR_", exc.Message,
                                     CONSULTA_COBRO_YA_SINCRONIZADO + Environment.NewLine + STR_AUDITORIAMOVIMIENTOS + Environment.NewLine +

@@ -427,7 +427,7 @@ namespace TCP___Dalnolix
                                         "@CODRUTA as numeric, " +
                                         "@CODVENDEDOR as numeric, @CODCLIENTE as numeric, @GPS_LATITUD as varchar(20), @GPS_LONGITUD as varchar(20), " +
                                         "@FECHAVENTA as varchar(20),@FECGRA as varchar(20),@FECHAENVIO as varchar(20), @MODALIDADPAGO as numeric, " +
-                                        "@CODLISTA as numeric, @CODCHOFER as numeric, @CODCONDICION as numeric " +
+                                        "@CODLISTA as numeric, @CODCHOFER as numeric, @CODCONDICION as numeric, @NUMVENTA as varchar(20) " +
                                         " set @CODIGO = (select isnull(MAX(codventa),0)+1 from VENTAS) " +
                                         " set @NUMVENTA = (select isnull(NUMVENTA + 1, " +
                                         "(select isnull(MAX(numventa),0)+1 from VENTAS)" +
@@ -487,7 +487,7 @@ namespace TCP___Dalnolix
                                                             "1, " +
                                                             "1, " +
                                                             "1, " +
-                                                            "'''' + @NUMVENTA + '''', " +
+                                                            "@NUMVENTA, " +
                                                             "@FECHAVENTA, " +
                                                             "0, " +
                                                             "0, " +
@@ -508,13 +508,14 @@ namespace TCP___Dalnolix
                                                             "@GPS_LONGITUD, " +
                                                             "@CODLISTA, " +
                                                             "@CODCHOFER, " +
-                                                            "@cond, " +
+                                                            "@CODCONDICION, " +
                                                             "@t) ";
                                         SqlCommand cmdiS_DETALLE = new SqlCommand(sql_NUEVACABECERA, con);
+                                        cmdiS_DETALLE.Parameters.AddWithValue("@t", leerlinea[10] ?? "");
                                         if (cmdiS_DETALLE.ExecuteNonQuery() > 0)
                                         {
                                             //buscamos el CODIGO (CODVENTA)
-                                            SqlCommand VBfn = new SqlCommand("SELECT TOP(1) CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE FECHAPRESUPUESTO = @7 ORDER BY FECGRA DESC", con);
+                                            SqlCommand VBfn = new SqlCommand("SELECT TOP(1) CODVENTA FROM VENTAS WHERE FECGRA = @7 ORDER BY CODVENTA DESC", con);
                                             VBfn.Parameters.AddWithValue("@7", leerlinea[7] ?? "");
                                             CODVENTA_AVENDER =  Convert.ToInt32(VBfn.ExecuteScalar());
                                         }

@@ -135,7 +135,7 @@ namespace TCP___Dalnolix
                             SqlDataReader sdrx = cmd.ExecuteReader();
                             if (sdrx.HasRows)
                             {
-                                str_exitos += arr_partePresup[1].Substring(1) + "*";
+                                str_exitos += arr_partePresup[1] + "*";
                                 bln_esnuevo = false;
                                 sdrx.Close();
                             }
@@ -174,8 +174,8 @@ namespace TCP___Dalnolix
                                 if (cmd2.ExecuteNonQuery() > 0)
                                 {
                                     str_exitos += arr_partePresup[1] + "*";
-                                    SqlCommand cmd9_1 = new SqlCommand("SELECT TOP(1) CODVENTA FROM VENTAS WHERE FECHAVENTA = @vfecha ORDER BY FECGRA DESC", con);
-                                    cmd9_1.Parameters.AddWithValue("@vfecha", arr_partePresup[7].Substring(0, 10));
+                                    SqlCommand cmd9_1 = new SqlCommand("SELECT TOP(1) CODVENTA FROM VENTAS WHERE FECGRA = @vfecha ORDER BY CODVENTA DESC", con);
+                                    cmd9_1.Parameters.AddWithValue("@vfecha", arr_partePresup[7]);
                                     int_id_guardado = Convert.ToInt32(cmd9_1.ExecuteScalar());
                                 }
                                 else
@@ -186,6 +186,7 @@ namespace TCP___Dalnolix
                         }
                         catch (Exception ex)
                         {
+                            bln_esnuevo = false;
                             EscribirTXT_titulado3("ERROR_", ex.Message, str_sqlBiss, "SincronizarVentas_Proceso()");
                         }
                         finally { if (con.State == ConnectionState.Open) { con.Close(); } }
@@ -219,7 +220,7 @@ namespace TCP___Dalnolix
                                             ActualizarPrecioEnCabeceraVenta(int_id_guardado);
                                         }
                                         string sqlCabecera = "";
-                                        sqlCabecera = "declare @CODIGO as numeric, @COTIZ2 as numeric, @CODRUTA as numeric, @CODVENDEDOR as numeric, @CODCLIENTE as numeric, @GPS_LATITUD as varchar(20), @GPS_LONGITUD as varchar(20), @FECHAVENTA as varchar(20),@FECGRA as varchar(20),@FECHAENVIO as varchar(20), @MODALIDADPAGO as numeric, @CODLISTA as numeric, @CODCHOFER as numeric, @CODCONDICION as numeric " +
+                                        sqlCabecera = "declare @CODIGO as numeric, @COTIZ2 as numeric, @CODRUTA as numeric, @CODVENDEDOR as numeric, @CODCLIENTE as numeric, @GPS_LATITUD as varchar(20), @GPS_LONGITUD as varchar(20), @FECHAVENTA as varchar(20),@FECGRA as varchar(20),@FECHAENVIO as varchar(20), @MODALIDADPAGO as numeric, @CODLISTA as numeric, @CODCHOFER as numeric, @CODCONDICION as numeric, @NUMVENTA as varchar(20) " +
                                             " set @CODIGO = (select isnull(MAX(codventa),0)+1 from VENTAS) " +
                                             " set @NUMVENTA = (select isnull(NUMVENTA + 1, (select isnull(MAX(numventa),0)+1 from VENTAS)) from VENTAS where CODVENTA = " + int_id_guardado + " ) " +
                                             " set @CODVENDEDOR = (select isnull(CODVENDEDOR, 1) from VENTAS where CODVENTA = " + int_id_guardado + " ) " +
@@ -245,11 +246,11 @@ namespace TCP___Dalnolix
                                             " set @CODCHOFER = (select isnull(CODCHOFER, 1) from VENTAS where CODVENTA = " + int_id_guardado + " ) " +
                                             " set @CODCONDICION = (select isnull(CODCONDICION, 1) from VENTAS where CODVENTA = " + int_id_guardado + " ) " +
                                             " insert into VENTAS(CODVENTA, CODMONEDA, CODVENDEDOR, CODCOMPROBANTE, CODCLIENTE, CODSUCURSAL, CODUSUARIO, CODEMPRESA, NUMVENTA, FECHAVENTA, PORCENTAJEDESCUENTO, TOTALEXENTA, TOTALGRAVADA, TOTALIVA, TOTALDESCUENTO, COTIZACION1, COTIZACION2, MODALIDADPAGO, FECGRA, FECHAENVIO, ESTADO, TIPOVENTA, TIPOPRECIO, COMISIONPROFESIONAL, CODRUTA, GPS_LATITUD, GPS_LONGITUD, codlista, codchofer, codcondicion) " +
-                                                "values (@CODIGO, 1, @CODVENDEDOR, 2, @CODCLIENTE, 1, 1, 1, '''' + @NUMVENTA + '''', @FECHAVENTA, 0, 0, 0, 0, 0, 1, @COTIZ2, @MODALIDADPAGO, @FECGRA, @FECHAENVIO, 1, 2, 0, 0, @CODRUTA, @GPS_LATITUD, @GPS_LONGITUD, @CODLISTA, @CODCHOFER, @cond) ";
+                                                "values (@CODIGO, 1, @CODVENDEDOR, 2, @CODCLIENTE, 1, 1, 1, @NUMVENTA, @FECHAVENTA, 0, 0, 0, 0, 0, 1, @COTIZ2, @MODALIDADPAGO, @FECGRA, @FECHAENVIO, 1, 2, 0, 0, @CODRUTA, @GPS_LATITUD, @GPS_LONGITUD, @CODLISTA, @CODCHOFER, @CODCONDICION) ";
                                             SqlCommand cmd2 = new SqlCommand(sqlCabecera, con);
                                             if (cmd2.ExecuteNonQuery() > 0)
                                             {
-                                                SqlCommand cmd9_2 = new SqlCommand("SELECT TOP(1) CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE FECHAPRESUPUESTO = @vfecha ORDER BY FECGRA DESC", con);
+                                                SqlCommand cmd9_2 = new SqlCommand("SELECT TOP(1) CODVENTA FROM VENTAS WHERE FECGRA = @vfecha ORDER BY CODVENTA DESC", con);
                                                 cmd9_2.Parameters.AddWithValue("@vfecha", arr_partePresup[7]);
                                                 int_id_guardado = Convert.ToInt32(cmd9_2.ExecuteScalar());
                                             }

@@ -215,6 +215,7 @@ namespace TCP___Dalnolix
                                 }
                                 else
                                 {
+                                    BoolClienteExiste = false;
                                     //Error al insertar registro
                                     System.Diagnostics.Debug.WriteLine(">>>>> Error al insertar registro! >>>>> " + strArmadoDeRegistros[0] + " " + strArmadoDeRegistros[1] + " " + strArmadoDeRegistros[2] + " " + strArmadoDeRegistros[3] + " " + strArmadoDeRegistros[4] + " " + strArmadoDeRegistros[5] + " ");
                                 }
@@ -222,6 +223,7 @@ namespace TCP___Dalnolix
                         }
                         catch (Exception ex)
                         {
+                            BoolClienteExiste = false;
                             EscribirTXT_titulado3("ERROR_", ex.Message, STR_Consulta_SQL, "SincronizarPedidos_Proceso()");
                         }
                         finally

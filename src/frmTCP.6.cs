@@ -151,7 +151,6 @@ namespace TCP___Dalnolix
                             }
                             else
                             {
-                                boo_conectarcabecera = true;
                                 qryHeader = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric/*, @CODRUTA as numeric*/ set @CODIGO = (select isnull(MAX(codpresupuesto),0)+1 from PRESUPUESTOVENTAS)  set @NUMPEDIDO = (select isnull(MAX(numpresupuesto),0)+1 from PRESUPUESTOVENTAS)  set @COTIZ2 = (SELECT TOP(1) FACTORVENTA FROM COTIZACION WHERE CODMONEDA = 2 ORDER BY FECGRA DESC) insert into PRESUPUESTOVENTAS(CODPRESUPUESTO, NUMPRESUPUESTO, CODVENDEDOR, CODCLIENTE, TOTALEXENTA, TOTALGRAVADA, TOTALIVA, TOTALDESCUENTO, GPS_LATITUD, GPS_LONGITUD, FECHAPRESUPUESTO, FECHAENVIO, modalidadpago, codmoneda, codcomprobante, codsucursal, codusuario, codempresa, PORCENTAJEDESCUENTO, COTIZACION1, COTIZACION2, TIPOVENTA, TIPOPRECIO, ESTADO, /*DIASVENCIMIENTO, CODRUTA,*/ fecgra ) values (@CODIGO, @NUMPEDIDO, @2, @3, 0, 0, 0, 0, '@5', '@6', '@9', GETDATE(), @8, 1, 17, 1, 1, 1, 0, 1, @COTIZ2, 1, 0, 1, /*@D, @CODRUTA,*/ '@7' ) ";
                                 qryHeader = qryHeader.Replace("@1", LiteralTexto(arrCADENA[1])).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralTexto(arrCADENA[4])).Replace("@5", LiteralTexto(arrCADENA[5])).Replace("@6", LiteralTexto(arrCADENA[6])).Replace("@7", LiteralTexto(arrCADENA[7])).Replace("@8", LiteralNumerico(arrCADENA[8])).Replace("@9", LiteralTexto(arrCADENA[7].Substring(0, 10)) + " 00:00.000");
 
@@ -160,6 +159,7 @@ namespace TCP___Dalnolix
                                 {
                                     strNCCS = strNCCS + arrCADENA[1] + "*";
                                     _ultimo_CODPRESUPUESTO = System.Convert.ToInt32(MisFunciones.ConsultarDatoRapido("SELECT max(CODPRESUPUESTO) as CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE /*FECHAPRESUPUESTO*/FECGRA = '" + LiteralTexto(arrCADENA[7]) + "' /*ORDER BY FECGRA DESC*/ "));
+                                    boo_conectarcabecera = true;
                                 }
                                 else
                                 {

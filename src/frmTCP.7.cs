@@ -72,18 +72,18 @@ namespace TCP___Dalnolix
                         temp[11] = dr["PRODUCTOACTIVO"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-") + "*"
-                                                + temp[4].Replace("*", "-") + "*"
-                                                + temp[5].Replace("*", "-") + "*"
-                                                + temp[6].Replace("*", "-") + "*"
-                                                + temp[7].Replace("*", "-") + "*"
-                                                + temp[8].Replace("*", "-") + "*"
-                                                + temp[9].Replace("*", "-") + "*"
-                                                + temp[10].Replace("*", "-") + "*"
-                                                + temp[11].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[4].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[5].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[6].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[7].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[8].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[9].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[10].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[11].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -93,6 +93,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_PRODUCTOS";
@@ -107,6 +108,7 @@ namespace TCP___Dalnolix
             {
                 sSQL += " AND ";
                 sSQL_params = sSQL;
+                sSQL += "(";
 
                 String str_recibido = "";
                 List<KeyValuePair<string, string>> parametros = new List<KeyValuePair<string, string>>();
@@ -140,7 +142,7 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
-                        sSQL = sSQL.Substring(0, sSQL.Length - 3);
+                        sSQL = sSQL.Substring(0, sSQL.Length - 3) + ")";
                         sSQL_params = sSQL_params.Substring(0, sSQL_params.Length - 4);
                         break;
                     }
@@ -175,18 +177,18 @@ namespace TCP___Dalnolix
                         temp[11] = dr["PRODUCTOACTIVO"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-") + "*"
-                                                + temp[4].Replace("*", "-") + "*"
-                                                + temp[5].Replace("*", "-") + "*"
-                                                + temp[6].Replace("*", "-") + "*"
-                                                + temp[7].Replace("*", "-") + "*"
-                                                + temp[8].Replace("*", "-") + "*"
-                                                + temp[9].Replace("*", "-") + "*"
-                                                + temp[10].Replace("*", "-") + "*"
-                                                + temp[11].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[4].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[5].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[6].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[7].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[8].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[9].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[10].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[11].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -196,6 +198,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL_params, "SincronizarProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_PRODUCTOS";
@@ -231,18 +234,18 @@ namespace TCP___Dalnolix
                         temp[11] = dr["PRODUCTOACTIVO"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-") + "*"
-                                                + temp[4].Replace("*", "-") + "*"
-                                                + temp[5].Replace("*", "-") + "*"
-                                                + temp[6].Replace("*", "-") + "*"
-                                                + temp[7].Replace("*", "-") + "*"
-                                                + temp[8].Replace("*", "-") + "*"
-                                                + temp[9].Replace("*", "-") + "*"
-                                                + temp[10].Replace("*", "-") + "*"
-                                                + temp[11].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[4].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[5].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[6].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[7].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[8].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[9].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[10].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[11].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -252,6 +255,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_PRODUCTOS";
@@ -300,10 +304,10 @@ namespace TCP___Dalnolix
                         temp[3] = dr["fecgra"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -313,6 +317,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarProveedores_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_PROVEEDORES";
@@ -384,10 +389,10 @@ namespace TCP___Dalnolix
                         temp[3] = dr["fecgra"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -397,6 +402,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL_params, "SincronizarProveedores_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_PROVEEDORES";
@@ -421,10 +427,10 @@ namespace TCP___Dalnolix
                         temp[3] = dr["fecgra"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -434,6 +440,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarProveedores_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_PROVEEDORES";
@@ -488,10 +495,10 @@ namespace TCP___Dalnolix
                             temp[3] = ""; }
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -501,6 +508,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarTipoLista_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_LISTAS";
@@ -578,10 +586,10 @@ namespace TCP___Dalnolix
                             temp[3] = ""; }
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -591,6 +599,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL_params, "SincronizarTipoLista_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                     STR_RESPUESTA = "";
                 }
 
@@ -622,10 +631,10 @@ namespace TCP___Dalnolix
                             temp[3] = ""; }
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -635,6 +644,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarTipoLista_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                     STR_RESPUESTA = "";
                 }
                 
@@ -684,10 +694,10 @@ namespace TCP___Dalnolix
                         temp[3] = dr["fecgra"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -697,6 +707,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarBancos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_BANCO";
@@ -768,10 +779,10 @@ namespace TCP___Dalnolix
                         temp[3] = dr["fecgra"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -781,6 +792,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL_params, "SincronizarBancos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_BANCO";
@@ -805,10 +817,10 @@ namespace TCP___Dalnolix
                         temp[3] = dr["fecgra"].ToString().Trim();
 
                         STR_RESPUESTA = STR_RESPUESTA
-                                                + temp[0].Replace("*", "-") + "*"
-                                                + temp[1].Replace("*", "-") + "*"
-                                                + temp[2].Replace("*", "-") + "*"
-                                                + temp[3].Replace("*", "-")
+                                                + temp[0].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[1].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[2].Replace("*", "-").Replace("?", "-") + "*"
+                                                + temp[3].Replace("*", "-").Replace("?", "-")
                                                 + "?";
                     }
                     dr.Close();
@@ -818,6 +830,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, sSQL, "SincronizarBancos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
                 
                 STR_TIPO_RESPUESTA = "ACTUALIZAR_BANCO";

@@ -34,7 +34,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desTARJETA"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -42,6 +42,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarTipoTarjeta_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -95,7 +96,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desTARJETA"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -103,6 +104,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA_NEGADA, "SincronizarTipoTarjeta_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -122,7 +124,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desTARJETA"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -130,6 +132,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarTipoTarjeta_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -167,7 +170,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[7] = dr["fechaHASTA"].ToString().Trim();
                         COD_OBJ[8] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "*" + COD_OBJ[4].Replace("*", "-") + "*" + COD_OBJ[5].Replace("*", "-") + "*" + COD_OBJ[6].Replace("*", "-") + "*" + COD_OBJ[7].Replace("*", "-") + "*" + COD_OBJ[8].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[4].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[5].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[6].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[7].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[8].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -175,6 +178,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarPromociones_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -233,7 +237,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[7] = dr["fechaHASTA"].ToString().Trim();
                         COD_OBJ[8] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "*" + COD_OBJ[4].Replace("*", "-") + "*" + COD_OBJ[5].Replace("*", "-") + "*" + COD_OBJ[6].Replace("*", "-") + "*" + COD_OBJ[7].Replace("*", "-") + "*" + COD_OBJ[8].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[4].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[5].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[6].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[7].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[8].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -241,6 +245,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA_NEGADA, "SincronizarPromociones_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -265,7 +270,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[7] = dr["fechaHASTA"].ToString().Trim();
                         COD_OBJ[8] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "*" + COD_OBJ[4].Replace("*", "-") + "*" + COD_OBJ[5].Replace("*", "-") + "*" + COD_OBJ[6].Replace("*", "-") + "*" + COD_OBJ[7].Replace("*", "-") + "*" + COD_OBJ[8].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[4].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[5].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[6].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[7].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[8].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -273,6 +278,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarPromociones_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -305,7 +311,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desCOMPROBANTE"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -313,6 +319,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarTipoComprobante_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -366,7 +373,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desCOMPROBANTE"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -374,6 +381,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA_NEGADA, "SincronizarTipoComprobante_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -393,7 +401,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desCOMPROBANTE"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -401,6 +409,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarTipoComprobante_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -433,7 +442,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desFORCOBRO"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -441,6 +450,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarTipoFormaCobro_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -494,7 +504,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desFORCOBRO"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -502,6 +512,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA_NEGADA, "SincronizarTipoFormaCobro_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO
@@ -521,7 +532,7 @@ namespace TCP___Dalnolix
                         COD_OBJ[2] = dr["desFORCOBRO"].ToString().Trim();
                         COD_OBJ[3] = dr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-") + "*" + COD_OBJ[1].Replace("*", "-") + "*" + COD_OBJ[2].Replace("*", "-") + "*" + COD_OBJ[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += COD_OBJ[0].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[1].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[2].Replace("*", "-").Replace("?", "-") + "*" + COD_OBJ[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     dr.Close(); con.Close();
                 }
@@ -529,6 +540,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, STR_CONSULTA, "SincronizarTipoFormaCobro_Proceso()");
                     Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 //ENVIA A LA TAREA QUE RESPONDA EL MASIVO ENTENDIDO

@@ -50,10 +50,10 @@ namespace TCP___Dalnolix
                         arrayparaResRec[2] = rdr["desRUBRO"].ToString().Trim();
                         arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     rdr.Close();
                     con.Close();
@@ -62,6 +62,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoRubro_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_RUBROS";
@@ -137,10 +138,10 @@ namespace TCP___Dalnolix
                         arrayparaResRec[2] = rdr["desRUBRO"].ToString().Trim();
                         arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
 
                     rdr.Close();
@@ -150,6 +151,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQLa, "SincronizarTipoRubro_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_RUBROS";
@@ -179,10 +181,10 @@ namespace TCP___Dalnolix
                                 arrayparaResRec[2] = rdr["desRUBRO"].ToString().Trim();
                                 arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[1].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[2].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[3].Replace("*", "-") + "?";
+                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                             }
                             rdr.Close();
                             con.Close();
@@ -191,6 +193,7 @@ namespace TCP___Dalnolix
                         {
                             EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoRubro_Proceso()");
                             System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                            con.Close();
                         }
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_RUBROS";
                 ResponderDebidamente();
@@ -234,10 +237,10 @@ namespace TCP___Dalnolix
                         arrayparaResRec[2] = rdr["desLINEA"].ToString().Trim();
                         arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     rdr.Close();
                     con.Close();
@@ -246,6 +249,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoLinea_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_LINEAS";
@@ -321,10 +325,10 @@ namespace TCP___Dalnolix
                         arrayparaResRec[2] = rdr["desLINEA"].ToString().Trim();
                         arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
 
                     rdr.Close();
@@ -334,6 +338,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQLa, "SincronizarTipoLinea_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_LINEAS";
@@ -363,10 +368,10 @@ namespace TCP___Dalnolix
                                 arrayparaResRec[2] = rdr["desLINEA"].ToString().Trim();
                                 arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[1].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[2].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[3].Replace("*", "-") + "?";
+                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                             }
                             rdr.Close();
                             con.Close();
@@ -375,6 +380,7 @@ namespace TCP___Dalnolix
                         {
                             EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoLinea_Proceso()");
                             System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                            con.Close();
                         }
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_LINEAS";
                 ResponderDebidamente();
@@ -420,10 +426,10 @@ namespace TCP___Dalnolix
                         arrayparaResRec[2] = rdr["desFAMILIA"].ToString().Trim();
                         arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     rdr.Close();
                     con.Close();
@@ -432,6 +438,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoFamilia_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_FAMILIA";
@@ -507,10 +514,10 @@ namespace TCP___Dalnolix
                         arrayparaResRec[2] = rdr["desFAMILIA"].ToString().Trim();
                         arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                     }
 
                     rdr.Close();
@@ -520,6 +527,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQLa, "SincronizarTipoFamilia_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_FAMILIA";
@@ -549,10 +557,10 @@ namespace TCP___Dalnolix
                                 arrayparaResRec[2] = rdr["desFAMILIA"].ToString().Trim();
                                 arrayparaResRec[3] = rdr["fecgra"].ToString().Trim();
 
-                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[1].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[2].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[3].Replace("*", "-") + "?";
+                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "?";
                             }
                             rdr.Close();
                             con.Close();
@@ -561,6 +569,7 @@ namespace TCP___Dalnolix
                         {
                             EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoFamilia_Proceso()");
                             System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                            con.Close();
                         }
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_FAMILIA";
                 ResponderDebidamente();
@@ -607,11 +616,11 @@ namespace TCP___Dalnolix
                         arrayparaResRec[3] = rdr["coheficiente"].ToString().Trim();
                         arrayparaResRec[4] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "*" +
-                                         arrayparaResRec[4].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[4].Replace("*", "-").Replace("?", "-") + "?";
                     }
                     rdr.Close();
                     con.Close();
@@ -620,6 +629,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoIva_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_IVA";
@@ -696,11 +706,11 @@ namespace TCP___Dalnolix
                         arrayparaResRec[3] = rdr["coheficiente"].ToString().Trim();
                         arrayparaResRec[4] = rdr["fecgra"].ToString().Trim();
 
-                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                         arrayparaResRec[1].Replace("*", "-") + "*" +
-                                         arrayparaResRec[2].Replace("*", "-") + "*" +
-                                         arrayparaResRec[3].Replace("*", "-") + "*" +
-                                         arrayparaResRec[4].Replace("*", "-") + "?";
+                        STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "*" +
+                                         arrayparaResRec[4].Replace("*", "-").Replace("?", "-") + "?";
                     }
 
                     rdr.Close();
@@ -710,6 +720,7 @@ namespace TCP___Dalnolix
                 {
                     EscribirTXT_titulado3("ERROR_", ex.Message, querySQLa, "SincronizarTipoIva_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                    con.Close();
                 }
 
                 STR_TIPO_RESPUESTA = "INSERTAR_IVA";
@@ -740,11 +751,11 @@ namespace TCP___Dalnolix
                                 arrayparaResRec[3] = rdr["coheficiente"].ToString().Trim();
                                 arrayparaResRec[4] = rdr["fecgra"].ToString().Trim();
 
-                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[1].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[2].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[3].Replace("*", "-") + "*" +
-                                                 arrayparaResRec[4].Replace("*", "-") + "?";
+                                STR_RESPUESTA += arrayparaResRec[0].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[1].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[2].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[3].Replace("*", "-").Replace("?", "-") + "*" +
+                                                 arrayparaResRec[4].Replace("*", "-").Replace("?", "-") + "?";
                             }
                             rdr.Close();
                             con.Close();
@@ -753,6 +764,7 @@ namespace TCP___Dalnolix
                         {
                             EscribirTXT_titulado3("ERROR_", ex.Message, querySQL, "SincronizarTipoIva_Proceso()");
                             System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                            con.Close();
                         }
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_IVA";
                 ResponderDebidamente();

@@ -230,8 +230,10 @@ namespace TCP___Dalnolix
             {
                 //---escribir los query que no se ejecutaron correctamente
                 EscribirTXT_titulado3("ERROR_", ex.Message, qry_traer_codigos_clientes_y_ventas + Environment.NewLine + qry_traer_datos_clientes, "SincronizarPlanilla_Proceso()");
+                qry_traer_datos_clientes = qry_traer_datos_clientes + " AND CODCLIENTE = 0";
 
                 Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                con.Close();
             }
 
 
@@ -278,20 +280,20 @@ namespace TCP___Dalnolix
 
 
                     STR_RESPUESTA = STR_RESPUESTA +
-                                          cliente[0].Replace("*", "-") + "* ****" +       // CODCLIENTE
-                                          cliente[1].Replace("*", "-") + "* **" +         // CODCOBRADOR
-                                          cliente[2].Replace("*", "-") + "*" +            // NUMCLIENTE                        
-                                          cliente[3].Replace("*", "-") + "*" +           // NOMBRE                                           
-                                          cliente[4].Replace("*", "-") + "*" +           // APELLIDO
-                                          cliente[5].Replace("*", "-") + "*" +           // NUMCEDULA                       
-                                          cliente[6].Replace("*", "-") + "*" +           // RUC            
-                                          cliente[7].Replace("*", "-") + "*" +           // DIRECCION                      
-                                          cliente[8].Replace("*", "-") + "*" +           // TELEFONO
-                                          cliente[9].Replace("*", "-") + "* *****" +     // CELULAR                    
-                                          cliente[10].Replace("*", "-") + "* **********************" +
-                                          cliente[11].Replace("*", "-") + "*" +
-                                          cliente[12].Replace("*", "-") + "*" +
-                                          cliente[13].Replace("*", "-") + "?";
+                                          cliente[0].Replace("*", "-").Replace("?", "-") + "* ****" +       // CODCLIENTE
+                                          cliente[1].Replace("*", "-").Replace("?", "-") + "* **" +         // CODCOBRADOR
+                                          cliente[2].Replace("*", "-").Replace("?", "-") + "*" +            // NUMCLIENTE                        
+                                          cliente[3].Replace("*", "-").Replace("?", "-") + "*" +           // NOMBRE                                           
+                                          cliente[4].Replace("*", "-").Replace("?", "-") + "*" +           // APELLIDO
+                                          cliente[5].Replace("*", "-").Replace("?", "-") + "*" +           // NUMCEDULA                       
+                                          cliente[6].Replace("*", "-").Replace("?", "-") + "*" +           // RUC            
+                                          cliente[7].Replace("*", "-").Replace("?", "-") + "*" +           // DIRECCION                      
+                                          cliente[8].Replace("*", "-").Replace("?", "-") + "*" +           // TELEFONO
+                                          cliente[9].Replace("*", "-").Replace("?", "-") + "* *****" +     // CELULAR                    
+                                          cliente[10].Replace("*", "-").Replace("?", "-") + "* **********************" +
+                                          cliente[11].Replace("*", "-").Replace("?", "-") + "*" +
+                                          cliente[12].Replace("*", "-").Replace("?", "-") + "*" +
+                                          cliente[13].Replace("*", "-").Replace("?", "-") + "?";
 
                 }
                 sdr.Close();
@@ -305,6 +307,7 @@ namespace TCP___Dalnolix
                 EscribirTXT_titulado3("ERROR_", ex.Message, qry_traer_datos_clientes, "SincronizarPlanilla_Proceso()");
 
                 Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                con.Close();
             }
 
 
@@ -365,6 +368,7 @@ namespace TCP___Dalnolix
                 EscribirTXT_titulado3("ERROR_", ex.Message, qry_traer_codigos_clientes_y_ventas, "SincronizarPlanilla_Proceso()");
 
                 Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
+                con.Close();
             }
 
 

@@ -36,11 +36,12 @@ namespace TCP___Dalnolix.Tests
         }
 
         [Fact]
-        public void Un_trabajo_desconocido_no_tiene_respuesta_y_va_al_registro_de_errores()
+        public void Un_trabajo_desconocido_responde_error_y_va_al_registro_de_errores()
         {
-            string[] r = Dispositivo.Enviar("NADA|CO[1]!\nBANCOS|CO[1]!", 1);
+            string[] r = Dispositivo.Enviar("NADA|CO[1]!\nBANCOS|CO[1]!", 2);
 
-            Assert.StartsWith("INSERTAR_BANCO|", r[0]);
+            Assert.Equal("ERROR|Trabajo desconocido: NADA", r[0]);
+            Assert.StartsWith("INSERTAR_BANCO|", r[1]);
             Assert.Contains(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "ERROR_*"), a => File.ReadAllText(a).Contains("Trabajo desconocido: NADA"));
         }
     }

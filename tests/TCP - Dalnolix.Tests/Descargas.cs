@@ -70,18 +70,26 @@ namespace TCP___Dalnolix.Tests
             string[] r = Dispositivo.Enviar("PRODUCTOS|VE[2]!", 2);
 
             Assert.Equal(new[] { "INSERTAR_PRODUCTOS|" + Fila("PRODUCTOS", COLUMNAS_PRODUCTO, 1) + Fila("PRODUCTOS", COLUMNAS_PRODUCTO, 2), "ACTUALIZAR_PRODUCTOS|" }, r);
+
+            // lo que el dispositivo ya tiene, de antes: se actualiza solo lo activo y con existencia
+            string antes = FECHA.AddDays(-1) + "?";
+            r = Dispositivo.Enviar("PRODUCTOS|VE[2]1*" + antes + "3*" + antes + "4*" + antes + "!", 2);
+
+            Assert.Equal(new[] { "INSERTAR_PRODUCTOS|" + Fila("PRODUCTOS", COLUMNAS_PRODUCTO, 2), "ACTUALIZAR_PRODUCTOS|" + Fila("PRODUCTOS", COLUMNAS_PRODUCTO, 1) }, r);
         }
 
         [Fact]
         public void Clientes_del_cobrador_o_del_vendedor()
         {
             Base.Ejecutar("DELETE FROM CLIENTES " +
-                "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA) VALUES (1, 1, 2, 'Ana', 'Ruiz', '" + FECHA + "') " +
+                "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA, OBSERVACION) VALUES (1, 1, 2, 'Ana', 'Ruiz', '" + FECHA + "', '¿Paga?') " +
                 "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA, GPS_LATITUD) VALUES (2, 1, 3, 'Luis', 'Paz', '" + FECHA + "', '-25.3') " +
                 "INSERT INTO CLIENTES (CODCLIENTE, CODCOBRADOR, CODVENDEDOR, NOMBRE, APELLIDO, FECGRA) VALUES (3, 4, 2, 'Eva', 'Sosa', '" + FECHA + "')");
 
-            Assert.Equal(new[] { "INSERTAR_CLIENTES|" + Fila("CLIENTES", "*", 1) + Fila("CLIENTES", "*", 2), "ACTUALIZAR_CLIENTES|" }, Dispositivo.Enviar("CLIENTES|CO[1]!", 2));
-            Assert.Equal("INSERTAR_CLIENTES|" + Fila("CLIENTES", "*", 1) + Fila("CLIENTES", "*", 3), Dispositivo.Enviar("CLIENTES|VE[2]!", 2)[0]);
+            // un ? guardado en un texto no corta el registro
+            string ana = Fila("CLIENTES", "*", 1).Replace("¿Paga?", "¿Paga-");
+            Assert.Equal(new[] { "INSERTAR_CLIENTES|" + ana + Fila("CLIENTES", "*", 2), "ACTUALIZAR_CLIENTES|" }, Dispositivo.Enviar("CLIENTES|CO[1]!", 2));
+            Assert.Equal("INSERTAR_CLIENTES|" + ana + Fila("CLIENTES", "*", 3), Dispositivo.Enviar("CLIENTES|VE[2]!", 2)[0]);
         }
 
         // clientes 1 y 2 del cobrador 7, 3 del cobrador 8; ventas 10 y 11 del cliente 1, 12 del 2, 13 del 3
@@ -158,7 +166,9 @@ namespace TCP___Dalnolix.Tests
             CargarCuentas(vencimiento);
             Base.Ejecutar("UPDATE FACTURACOBRAR SET FECHAVCTO = '" + DateTime.Today.AddDays(-1) + "' WHERE CODVENTA = 11");
 
-            Assert.Equal(new[] { "INSERTAR_CUENTAS|" + Cuenta(10, 1, vencimiento) }, Dispositivo.Enviar("CUENTAS|CO[7]12?!", 1));
+            string[] r = Dispositivo.Enviar("CUENTAS|CO[7]12?!\nNADA|", 2);
+
+            Assert.Equal(new[] { "INSERTAR_CUENTAS|" + Cuenta(10, 1, vencimiento), "ERROR|Trabajo desconocido: NADA" }, r);
         }
     }
 }

@@ -92,6 +92,19 @@ namespace TCP___Dalnolix.Tests
             Assert.Equal("-25.3", Dato("SELECT GPS_LATITUD FROM CLIENTES WHERE CODCLIENTE = 1"));
         }
 
+        [Fact]
+        public void Ventas_de_mas_de_9999_lineas_siguen_en_una_cabecera_nueva()
+        {
+            Ventas();
+            string lineas = string.Concat(Enumerable.Range(0, 10001).Select(i => "¿2" + i + "*" + (100000 + i) + "*1000*1*?"));
+
+            Assert.Equal(new[] { "ENVIADOS_VENTAS|3001" }, Dispositivo.Enviar("VENTAS|" + VENTA_3001.Substring(0, VENTA_3001.IndexOf("¿2")) + lineas + "!-", 1));
+
+            Assert.Equal(new object[] { "3002", 9m, 2m, "T123" }, Base.Consultar("SELECT NUMVENTA, CODVENDEDOR, CODCONDICION, NROTIMBRADO FROM VENTAS WHERE CODVENTA = 22").Single());
+            Assert.Equal(9999, Base.Consultar("SELECT CODPRODUCTO FROM VENTASDETALLE WHERE CODVENTA = 21").Count);
+            Assert.Equal(new object[] { 109999m, 110000m }, Base.Consultar("SELECT CODPRODUCTO FROM VENTASDETALLE WHERE CODVENTA = 22").Select(f => f[0]));
+        }
+
         static void Pedidos()
         {
             Catalogos();
@@ -138,6 +151,18 @@ namespace TCP___Dalnolix.Tests
         }
 
         [Fact]
+        public void Cobranzas_no_aplica_los_pagos_de_un_recibo_que_no_se_guardo()
+        {
+            Cobranzas();
+            string noGuardado = RECIBO_1002.Replace("05/12/2026 11:00:00*?", "5/12/2026*?") + "¿210*1*50*05/12/2026 11:00:00*?";
+
+            Assert.Equal(new[] { "ENVIADOS_COBROS|1001" }, Dispositivo.Enviar("COBRANZAS|" + RECIBO_1001 + "¡" + noGuardado + "!-", 1));
+
+            Assert.Equal(new object[] { 501m, 300m }, Base.Consultar("SELECT CODCOBRANZA, IMPORTE FROM FACTURAAFECTADA WHERE CODVENTA = 10").Single());
+            Assert.Equal(100m, Dato("SELECT SALDOCUOTA FROM FACTURACOBRAR WHERE CODVENTA = 10"));
+        }
+
+        [Fact]
         public void Cobranzas_termina_sin_responder_ante_un_tipo_desconocido()
         {
             Cobranzas();
@@ -148,12 +173,14 @@ namespace TCP___Dalnolix.Tests
             Assert.Equal(501m, Dato("SELECT CODCOBRANZA FROM COBRANZAS WHERE NUMCOMPROBANTE = 1001"));
         }
 
-        [Fact]
-        public void Pedidos_no_guarda_nada_de_un_pedido_con_un_numero_no_valido()
+        [Theory]
+        [InlineData("*9*1*", "*9x*1*")]
+        [InlineData("05/12/2026 11:00:00", "5/12/2026")]
+        public void Pedidos_no_guarda_nada_de_un_pedido_con_un_campo_no_valido(string campo, string noValido)
         {
             Pedidos();
 
-            string[] r = Dispositivo.Enviar("PEDIDOS|" + PEDIDO_4001 + PEDIDO_4002.Replace("*9*1*", "*9x*1*") + "!-", 1);
+            string[] r = Dispositivo.Enviar("PEDIDOS|" + PEDIDO_4001 + PEDIDO_4002.Replace(campo, noValido) + "!-", 1);
 
             Assert.Equal(new[] { "ENVIADOS_PEDIDOS|4001" }, r);
             Assert.Equal(2, Base.Consultar("SELECT CODPRESUPUESTO FROM PRESUPUESTOVENTAS").Count);
