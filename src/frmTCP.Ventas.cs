@@ -23,7 +23,7 @@ namespace TCP___Dalnolix
             string[] leerlinea = new string[11];
 
             int CODVENTA_AVENDER = 0;
-            int quitarPuntoEnDatosDeventa = 0;
+            int tipoRegistro = 0;
 
 
 
@@ -41,9 +41,9 @@ namespace TCP___Dalnolix
                     //o el detalle de la misma.
 
                     if (STR_CADENA_A_OPERAR.Substring(i + 1, 1) == "1")
-                    { quitarPuntoEnDatosDeventa = 0; if (CODVENTA_AVENDER != 0) { ActualizarPrecioEnCabeceraVenta(CODVENTA_AVENDER); } }
+                    { tipoRegistro = 0; if (CODVENTA_AVENDER != 0) { ActualizarPrecioEnCabeceraVenta(CODVENTA_AVENDER); } }
                     else
-                    { quitarPuntoEnDatosDeventa = 1; }
+                    { tipoRegistro = 1; }
 
                     i++;
                 }
@@ -51,7 +51,7 @@ namespace TCP___Dalnolix
                 {
                     //busco campo por campo, para ello tengo como finalizador de 
                     //cada campo en la estructura socket el caracter "*"  
-                    if (quitarPuntoEnDatosDeventa == 0)
+                    if (tipoRegistro == 0)
                     {
                         switch (linea)
                         {
@@ -179,7 +179,7 @@ namespace TCP___Dalnolix
                     //significa que la recepcion paquete es un registro 
                     //que finaliza. Por ende se procesa la operacion en la
                     //BD local
-                    if (quitarPuntoEnDatosDeventa == 0)
+                    if (tipoRegistro == 0)
                     {
                         //busco en la tabla ventas si existe este registro  "registro: CODVENDEDOR, CODCLIENTE, NUMFACTURA, FECHA"
                         string sql_INSERTCABECERA = "";
@@ -207,7 +207,7 @@ namespace TCP___Dalnolix
                                 //si existe ya no hago nada, porque ese registro ya esta en la BD
                                 //por lo que no podria ingresar el mismo y se procederia a dar error.
                                 //SE COPIA el H0+ la facura para devolver la respuesta al celu
-                                respuesta = respuesta + leerlinea[1].Substring(0) + "*";
+                                respuesta = respuesta + leerlinea[1] + "*";
                                 primeraVentaExitosa = false;
                                 registroA_S_CABECERA.Close();
                             }
@@ -227,9 +227,9 @@ namespace TCP___Dalnolix
                                     string sql_act = "update clientes set GPS_LATITUD = @5, GPS_LONGITUD = @6, FECGRACENSO = @7 where codcliente = @3";
                                     SqlCommand cmdActGPS = new SqlCommand(sql_act, con);
                                     cmdActGPS.Parameters.AddWithValue("@3", leerlinea[3] ?? "");
-                                    cmdActGPS.Parameters.AddWithValue("@5", leerlinea[5].ToString());
-                                    cmdActGPS.Parameters.AddWithValue("@6", leerlinea[6].ToString());
-                                    cmdActGPS.Parameters.AddWithValue("@7", leerlinea[7].ToString());
+                                    cmdActGPS.Parameters.AddWithValue("@5", leerlinea[5]);
+                                    cmdActGPS.Parameters.AddWithValue("@6", leerlinea[6]);
+                                    cmdActGPS.Parameters.AddWithValue("@7", leerlinea[7]);
 
                                     cmdActGPS.ExecuteNonQuery();
                                 }
@@ -510,14 +510,14 @@ namespace TCP___Dalnolix
                                                             "@CODCHOFER, " +
                                                             "@CODCONDICION, " +
                                                             "@t) ";
-                                        SqlCommand cmdiS_DETALLE = new SqlCommand(sql_NUEVACABECERA, con);
-                                        cmdiS_DETALLE.Parameters.AddWithValue("@t", leerlinea[10] ?? "");
-                                        if (cmdiS_DETALLE.ExecuteNonQuery() > 0)
+                                        SqlCommand cmdiS_NUEVACABECERA = new SqlCommand(sql_NUEVACABECERA, con);
+                                        cmdiS_NUEVACABECERA.Parameters.AddWithValue("@t", leerlinea[10] ?? "");
+                                        if (cmdiS_NUEVACABECERA.ExecuteNonQuery() > 0)
                                         {
                                             //buscamos el CODIGO (CODVENTA)
-                                            SqlCommand VBfn = new SqlCommand("SELECT TOP(1) CODVENTA FROM VENTAS WHERE FECGRA = @7 ORDER BY CODVENTA DESC", con);
-                                            VBfn.Parameters.AddWithValue("@7", leerlinea[7] ?? "");
-                                            CODVENTA_AVENDER =  Convert.ToInt32(VBfn.ExecuteScalar());
+                                            SqlCommand cmdS_NUEVACABECERA = new SqlCommand("SELECT TOP(1) CODVENTA FROM VENTAS WHERE FECGRA = @7 ORDER BY CODVENTA DESC", con);
+                                            cmdS_NUEVACABECERA.Parameters.AddWithValue("@7", leerlinea[7] ?? "");
+                                            CODVENTA_AVENDER =  Convert.ToInt32(cmdS_NUEVACABECERA.ExecuteScalar());
                                         }
                                         else
                                         {
@@ -565,12 +565,12 @@ namespace TCP___Dalnolix
                                     sql_INSERTDETALLE = sql_INSERTDETALLE
                                             .Replace("@c", CODVENTA_AVENDER.ToString());
 
-                                    SqlCommand cmdiS_DETALLE2 = new SqlCommand(sql_INSERTDETALLE, con);
-                                    cmdiS_DETALLE2.Parameters.AddWithValue("@2", leerlinea[2] ?? "");
-                                    cmdiS_DETALLE2.Parameters.AddWithValue("@3", leerlinea[3] ?? "");
-                                    cmdiS_DETALLE2.Parameters.AddWithValue("@4", leerlinea[4].Replace(",", "."));
+                                    SqlCommand cmdiS_DETALLE = new SqlCommand(sql_INSERTDETALLE, con);
+                                    cmdiS_DETALLE.Parameters.AddWithValue("@2", leerlinea[2] ?? "");
+                                    cmdiS_DETALLE.Parameters.AddWithValue("@3", leerlinea[3] ?? "");
+                                    cmdiS_DETALLE.Parameters.AddWithValue("@4", leerlinea[4].Replace(",", "."));
 
-                                    if (cmdiS_DETALLE2.ExecuteNonQuery() <= 0)
+                                    if (cmdiS_DETALLE.ExecuteNonQuery() <= 0)
                                     {
                                         System.Diagnostics.Debug.WriteLine(">>>>> Error al insertar registro! >>>>> " + leerlinea[0] + " " +
                                             leerlinea[1] + " " +
