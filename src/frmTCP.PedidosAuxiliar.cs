@@ -15,12 +15,12 @@ namespace TCP___Dalnolix
             string STR_AUX = "";
             string STR_RETORNO = "";
             //verificamos si el cliente existe en la base de datos.
-            Boolean BoolClienteExiste = false;
+            Boolean BoolCabeceraNueva = false;
 
             int IntContadorDetalleRegistroActual = 1;
             int IntContadorDetalleRegistroActual2 = 0;
 
-            int bool_sirve_o_no_sirve_sirve = 0; //0: pedido, 1: presupuesto
+            int IntTipoRegistro = 0; //0: pedido, 1: presupuesto
             int LongCODIGOPRESUPUESTO = 0;
             string[] strArmadoDeRegistros = new string[9];
             for (int IntContadorCaracteres = 0; IntContadorCaracteres <= STR_CADENA_A_OPERAR.Length - 1; IntContadorCaracteres++)
@@ -31,15 +31,15 @@ namespace TCP___Dalnolix
                 {
                     if (STR_CADENA_A_OPERAR.Substring(IntContadorCaracteres + 1, 1) == "1") //verificamos si es un pedido (0) o si es un presupuesto (1).
                     {
-                        bool_sirve_o_no_sirve_sirve = 0;
+                        IntTipoRegistro = 0;
                         if (LongCODIGOPRESUPUESTO != 0) ActualizarPrecioEnCabecera(LongCODIGOPRESUPUESTO);
                     }
-                    else bool_sirve_o_no_sirve_sirve = 1;
+                    else IntTipoRegistro = 1;
                     IntContadorCaracteres++; //para skipear el 1 o el 0
                 }
                 else if (STR_CADENA_A_OPERAR.Substring(IntContadorCaracteres, 1) == "*")
                 {
-                    if (bool_sirve_o_no_sirve_sirve == 0)
+                    if (IntTipoRegistro == 0)
                     {
                         //procesamos la ducumentacion
                         switch (IntContadorDetalleRegistroActual)
@@ -134,7 +134,7 @@ namespace TCP___Dalnolix
                 }
                 else if (STR_CADENA_A_OPERAR.Substring(IntContadorCaracteres, 1) == "?") //este es el caracter (inverso de los registros)
                 {
-                    if (bool_sirve_o_no_sirve_sirve == 0)
+                    if (IntTipoRegistro == 0)
                     {
 
                         #region "pedidos"
@@ -154,14 +154,14 @@ namespace TCP___Dalnolix
                             {
                                 //SI EXISTE CONTINUAMOS SIN FLAGEO (no insertar cabecera nueva)
                                 STR_RETORNO += strArmadoDeRegistros[1] + "*";
-                                BoolClienteExiste = false;
+                                BoolCabeceraNueva = false;
                                 DATAConsultaClienteExiste.Close();
                             }
                             else
                             {
-                                BoolClienteExiste = true;
+                                BoolCabeceraNueva = true;
                                 DATAConsultaClienteExiste.Close();
-                                //SI NO EXISTE INSERTAMOS UN REGISTRO ARMADO A PARTIR DEL DOCUMENTO <strArmadoDeRegistros> y FLAGEAMOS BoolClienteExiste = true.
+                                //SI NO EXISTE INSERTAMOS UN REGISTRO ARMADO A PARTIR DEL DOCUMENTO <strArmadoDeRegistros> y FLAGEAMOS BoolCabeceraNueva = true.
 
                                 //Creamos la cabecera a partir de la información proveida por el dispositivo móvil
                                 STR_Consulta_SQL = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric, @CODRUTA as numeric " +
@@ -195,14 +195,14 @@ namespace TCP___Dalnolix
 
 
                                 //probamos que todo este bien.
-                                SqlCommand CMDNuevoCliente = new SqlCommand(STR_Consulta_SQL, con);
-                                CMDNuevoCliente.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
-                                CMDNuevoCliente.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
-                                CMDNuevoCliente.Parameters.AddWithValue("@5", strArmadoDeRegistros[5]);
-                                CMDNuevoCliente.Parameters.AddWithValue("@6", strArmadoDeRegistros[6]);
-                                CMDNuevoCliente.Parameters.AddWithValue("@7", strArmadoDeRegistros[7]);
-                                CMDNuevoCliente.Parameters.AddWithValue("@8", strArmadoDeRegistros[8]);
-                                if (CMDNuevoCliente.ExecuteNonQuery() > 0)
+                                SqlCommand CMDNuevaCabecera = new SqlCommand(STR_Consulta_SQL, con);
+                                CMDNuevaCabecera.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
+                                CMDNuevaCabecera.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
+                                CMDNuevaCabecera.Parameters.AddWithValue("@5", strArmadoDeRegistros[5]);
+                                CMDNuevaCabecera.Parameters.AddWithValue("@6", strArmadoDeRegistros[6]);
+                                CMDNuevaCabecera.Parameters.AddWithValue("@7", strArmadoDeRegistros[7]);
+                                CMDNuevaCabecera.Parameters.AddWithValue("@8", strArmadoDeRegistros[8]);
+                                if (CMDNuevaCabecera.ExecuteNonQuery() > 0)
                                 {
                                     //Correcto al insertar la cabecera nueva.
                                     STR_RETORNO += strArmadoDeRegistros[1] + "*"; //AÑADIMOS A LA LISTA DE REGISTROS ENVIADOS
@@ -215,7 +215,7 @@ namespace TCP___Dalnolix
                                 }
                                 else
                                 {
-                                    BoolClienteExiste = false;
+                                    BoolCabeceraNueva = false;
                                     //Error al insertar registro
                                     System.Diagnostics.Debug.WriteLine(">>>>> Error al insertar registro! >>>>> " + strArmadoDeRegistros[0] + " " + strArmadoDeRegistros[1] + " " + strArmadoDeRegistros[2] + " " + strArmadoDeRegistros[3] + " " + strArmadoDeRegistros[4] + " " + strArmadoDeRegistros[5] + " ");
                                 }
@@ -223,7 +223,7 @@ namespace TCP___Dalnolix
                         }
                         catch (Exception ex)
                         {
-                            BoolClienteExiste = false;
+                            BoolCabeceraNueva = false;
                             EscribirTXT_titulado3("ERROR_", ex.Message, STR_Consulta_SQL, "SincronizarPedidos_Proceso()");
                         }
                         finally
@@ -242,18 +242,18 @@ namespace TCP___Dalnolix
                         //Este es un presupuesto!.
                         //Ingresamos los datos a la base de datos.
 
-                        if (BoolClienteExiste)
+                        if (BoolCabeceraNueva)
                         {
-                            string CadenaConsultaPreuspuestoExiste = "select CODPRESUPUESTO from PRESUPUESTOVENTASDETALLE where CODPRESUPUESTO = @c and CODPRODUCTO = @2 ";
+                            string CadenaConsultaPresupuestoExiste = "select CODPRESUPUESTO from PRESUPUESTOVENTASDETALLE where CODPRESUPUESTO = @c and CODPRODUCTO = @2 ";
 
                             string STR_Consulta_SQL = "";
-                            string STRActualizarPrecioCabecera = "";
+                            string STRNuevaCabecera = "";
 
                             try
                             {
                                 //consulta detalle
                                 if (con.State == ConnectionState.Closed) con.Open();
-                                SqlCommand CMDConsultaPresupuestoExiste = new SqlCommand(CadenaConsultaPreuspuestoExiste, con);
+                                SqlCommand CMDConsultaPresupuestoExiste = new SqlCommand(CadenaConsultaPresupuestoExiste, con);
                                 CMDConsultaPresupuestoExiste.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
                                 CMDConsultaPresupuestoExiste.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
                                 SqlDataReader DATAConsultaPresupuestoExiste = CMDConsultaPresupuestoExiste.ExecuteReader();
@@ -278,7 +278,7 @@ namespace TCP___Dalnolix
                                         }
 
                                         #region "INSERTAR CABECERA SI O SI"
-                                        STRActualizarPrecioCabecera = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric, @CODRUTA as numeric, @CODVENDEDOR as numeric, @CODCLIENTE as numeric, @GPS_LATITUD as varchar(20), @GPS_LONGITUD as varchar(20), @FECHAPRESUPUESTO as varchar(20), @MODALIDADPAGO as numeric " +
+                                        STRNuevaCabecera = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric, @CODRUTA as numeric, @CODVENDEDOR as numeric, @CODCLIENTE as numeric, @GPS_LATITUD as varchar(20), @GPS_LONGITUD as varchar(20), @FECHAPRESUPUESTO as varchar(20), @MODALIDADPAGO as numeric " +
                                         "set @CODIGO = (select isnull(MAX(codpresupuesto),0)+1 from PRESUPUESTOVENTAS) " +
                                         " " +
                                         "set @NUMPEDIDO = (select isnull(NUMPRESUPUESTO + 1, (select isnull(MAX(numpresupuesto),0)+1 from PRESUPUESTOVENTAS)) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
@@ -305,15 +305,15 @@ namespace TCP___Dalnolix
                                         //Observación:
                                         if (strArmadoDeRegistros[8] == "1")
                                         {
-                                            STRActualizarPrecioCabecera = STRActualizarPrecioCabecera.Replace("@D", "30");
+                                            STRNuevaCabecera = STRNuevaCabecera.Replace("@D", "30");
                                         }
                                         else
                                         {
-                                            STRActualizarPrecioCabecera = STRActualizarPrecioCabecera.Replace("@D", "0");
+                                            STRNuevaCabecera = STRNuevaCabecera.Replace("@D", "0");
                                         }
 
-                                        SqlCommand CMDNuevoCliente = new SqlCommand(STRActualizarPrecioCabecera, con);
-                                        if (CMDNuevoCliente.ExecuteNonQuery() > 0)
+                                        SqlCommand CMDNuevaCabecera = new SqlCommand(STRNuevaCabecera, con);
+                                        if (CMDNuevaCabecera.ExecuteNonQuery() > 0)
                                         {
                                             //Correcto al insertar la cabecera nueva.
                                             SqlCommand CMDObtenerCOD = new SqlCommand("SELECT TOP(1) CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE FECHAPRESUPUESTO = @7 ORDER BY FECGRA DESC", con);
@@ -349,13 +349,13 @@ namespace TCP___Dalnolix
                                         "update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c " +
                                         " ";
 
-                                        SqlCommand CMDNindin = new SqlCommand(STR_Consulta_SQL, con);
-                                        CMDNindin.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
-                                        CMDNindin.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
-                                        CMDNindin.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
-                                        CMDNindin.Parameters.AddWithValue("@4", decimal.Parse(strArmadoDeRegistros[4].Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture));
-                                        CMDNindin.Parameters.AddWithValue("@5", strArmadoDeRegistros[5]);
-                                        if (CMDNindin.ExecuteNonQuery() > 0)
+                                        SqlCommand CMDNuevoDetalle = new SqlCommand(STR_Consulta_SQL, con);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@4", decimal.Parse(strArmadoDeRegistros[4].Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture));
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@5", strArmadoDeRegistros[5]);
+                                        if (CMDNuevoDetalle.ExecuteNonQuery() > 0)
                                         {
                                             //Correcto
                                         }
@@ -390,13 +390,13 @@ namespace TCP___Dalnolix
                                         "update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c " +
                                         " ";
 
-                                        SqlCommand CMDNindin = new SqlCommand(STR_Consulta_SQL, con);
-                                        CMDNindin.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
-                                        CMDNindin.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
-                                        CMDNindin.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
-                                        CMDNindin.Parameters.AddWithValue("@4", decimal.Parse(strArmadoDeRegistros[4].Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture));
-                                        CMDNindin.Parameters.AddWithValue("@5", strArmadoDeRegistros[5]);
-                                        if (CMDNindin.ExecuteNonQuery() > 0)
+                                        SqlCommand CMDNuevoDetalle = new SqlCommand(STR_Consulta_SQL, con);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@4", decimal.Parse(strArmadoDeRegistros[4].Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture));
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@5", strArmadoDeRegistros[5]);
+                                        if (CMDNuevoDetalle.ExecuteNonQuery() > 0)
                                         {
                                             //Correcto
                                         }
@@ -413,7 +413,7 @@ namespace TCP___Dalnolix
                             }
                             catch (Exception ex)
                             {
-                                EscribirTXT_titulado3("ERROR_", ex.Message, (STR_Consulta_SQL + Environment.NewLine + Environment.NewLine + STRActualizarPrecioCabecera), "SincronizarPedidos_Proceso()");
+                                EscribirTXT_titulado3("ERROR_", ex.Message, (STR_Consulta_SQL + Environment.NewLine + Environment.NewLine + STRNuevaCabecera), "SincronizarPedidos_Proceso()");
                             }
                             finally
                             {
