@@ -23,7 +23,7 @@ namespace TCP___Dalnolix
             bool boo_conectarcabecera = false;
             int LINEA = 1;
             int maxLinea = 0;
-            Boolean bool_ventasporvendedor = false;
+            Boolean bool_esdetalle = false;
             string[] arrCADENA = new string[9];
             int _ultimo_CODPRESUPUESTO = 0;
 
@@ -37,7 +37,7 @@ namespace TCP___Dalnolix
                 {
                     if (STR_CADENA_A_OPERAR.Substring(i + 1, 1) == "1")
                     {
-                        bool_ventasporvendedor = false;
+                        bool_esdetalle = false;
                         if (_ultimo_CODPRESUPUESTO != 0)
                         {
                             ActualizarPrecioEnCabecera(_ultimo_CODPRESUPUESTO);
@@ -45,13 +45,13 @@ namespace TCP___Dalnolix
                     }
                     else
                     {
-                        bool_ventasporvendedor = true;
+                        bool_esdetalle = true;
                     }
                     i++;
                 }
                 else if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*") //fin de campo
                 {
-                    if (bool_ventasporvendedor == false)
+                    if (bool_esdetalle == false)
                     {
                         switch (LINEA)
                         {
@@ -132,7 +132,7 @@ namespace TCP___Dalnolix
                 }
                 else if (STR_CADENA_A_OPERAR.Substring(i, 1) == "?") //fin de registro
                 {
-                    if (bool_ventasporvendedor == false)
+                    if (bool_esdetalle == false)
                     {
                         boo_conectarcabecera = false;
                         string qry = "select isnull(max(codpresupuesto), 0) from presupuestoventas where CODCLIENTE = @3 and CODVENDEDOR = @2 and FECGRA = '@7' ";
@@ -154,7 +154,7 @@ namespace TCP___Dalnolix
                                 qryHeader = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric/*, @CODRUTA as numeric*/ set @CODIGO = (select isnull(MAX(codpresupuesto),0)+1 from PRESUPUESTOVENTAS)  set @NUMPEDIDO = (select isnull(MAX(numpresupuesto),0)+1 from PRESUPUESTOVENTAS)  set @COTIZ2 = (SELECT TOP(1) FACTORVENTA FROM COTIZACION WHERE CODMONEDA = 2 ORDER BY FECGRA DESC) insert into PRESUPUESTOVENTAS(CODPRESUPUESTO, NUMPRESUPUESTO, CODVENDEDOR, CODCLIENTE, TOTALEXENTA, TOTALGRAVADA, TOTALIVA, TOTALDESCUENTO, GPS_LATITUD, GPS_LONGITUD, FECHAPRESUPUESTO, FECHAENVIO, modalidadpago, codmoneda, codcomprobante, codsucursal, codusuario, codempresa, PORCENTAJEDESCUENTO, COTIZACION1, COTIZACION2, TIPOVENTA, TIPOPRECIO, ESTADO, /*DIASVENCIMIENTO, CODRUTA,*/ fecgra ) values (@CODIGO, @NUMPEDIDO, @2, @3, 0, 0, 0, 0, '@5', '@6', '@9', GETDATE(), @8, 1, 17, 1, 1, 1, 0, 1, @COTIZ2, 1, 0, 1, /*@D, @CODRUTA,*/ '@7' ) ";
                                 qryHeader = qryHeader.Replace("@1", LiteralTexto(arrCADENA[1])).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralTexto(arrCADENA[4])).Replace("@5", LiteralTexto(arrCADENA[5])).Replace("@6", LiteralTexto(arrCADENA[6])).Replace("@7", LiteralTexto(arrCADENA[7])).Replace("@8", LiteralNumerico(arrCADENA[8])).Replace("@9", LiteralTexto(arrCADENA[7].Substring(0, 10)) + " 00:00.000");
 
-                                Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeader));
+                                int rowsAffected = MisFunciones.EjecutarConsulta(qryHeader);
                                 if (rowsAffected > 0)
                                 {
                                     strNCCS = strNCCS + arrCADENA[1] + "*";
@@ -168,10 +168,10 @@ namespace TCP___Dalnolix
                                 }
                             }
                         }
-                        catch (Exception localException)
+                        catch (Exception ex)
                         {
-                            EscribirTXT_titulado3("ERROR_", localException.Message);
-                            MisFunciones.EscribirTXT_AUDITORIA("ERROR", localException.Message + Environment.NewLine + Environment.NewLine + qryHeader, @"ERRORES");
+                            EscribirTXT_titulado3("ERROR_", ex.Message);
+                            MisFunciones.EscribirTXT_AUDITORIA("ERROR", ex.Message + Environment.NewLine + Environment.NewLine + qryHeader, @"ERRORES");
                         }
 
                         maxLinea = 0;
@@ -183,7 +183,7 @@ namespace TCP___Dalnolix
                             string qry = "select isnull(max(codpresupuesto), 0) from PRESUPUESTOVENTASDETALLE where CODPRESUPUESTO = @c and CODPRODUCTO = @2 ";
 
                             string qryHeaderAux = "";
-                            string qryHeader = "";
+                            string qryDetalle = "";
 
                             try
                             {
@@ -215,7 +215,7 @@ namespace TCP___Dalnolix
                                             qryHeaderAux = qryHeaderAux.Replace("@D", "0");
                                         }
 
-                                        Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeaderAux));
+                                        int rowsAffected = MisFunciones.EjecutarConsulta(qryHeaderAux);
                                         if (rowsAffected > 0)
                                         {
                                             _ultimo_CODPRESUPUESTO = System.Convert.ToInt32(MisFunciones.ConsultarDatoRapido("SELECT max(CODPRESUPUESTO) as CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE /*FECHAPRESUPUESTO*/FECGRA = '" + LiteralTexto(arrCADENA[7]) + "' /*ORDER BY FECGRA DESC*/ "));
@@ -226,17 +226,17 @@ namespace TCP___Dalnolix
                                             System.Diagnostics.Debug.WriteLine(">>>>> Error al insertar registro! >>>>> " + arrCADENA[0] + " " + arrCADENA[1] + " " + arrCADENA[2] + " " + arrCADENA[3] + " " + arrCADENA[4] + " " + arrCADENA[5] + " ");
                                         }
                                         //--------------------------------
-                                        qryHeader = "declare @iva numeric, @precioventaneto numeric, @porcencomi numeric, @ultimo numeric, @promedio numeric  set @iva = (select porcentajeiva from iva where codiva = (select codiva from productos where codproducto = @2 ) )  set @porcencomi = (select porcencomi from productos where codproducto = @2 )  set @ultimo = (select ultimocosto from productos where codproducto = @2 )  set @promedio = (select costopp from productos where codproducto = @2 )  set @precioventaneto = (select precioventa from precio where codproducto = @2 and codlista = (select codlista from clientes where codcliente = (select codcliente from presupuestoventas where codpresupuesto = @c )) )  insert into PRESUPUESTOVENTASDETALLE(CODPRESUPUESTO, CODPRODUCTO, PRECIOVENTABRUTO, PRECIOVENTALISTA, CANTIDAD, codmoneda, iva, precioventaneto, porcencomi, descuento, costoultimo, costopromedio)  values (@c ,@2 ,@3 ,@3 ,@4, 1, @iva , @precioventaneto, @porcencomi, @5, @ultimo, @promedio)       update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c  ";
-                                        qryHeader = qryHeader.Replace("@c", _ultimo_CODPRESUPUESTO.ToString()).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralNumerico(arrCADENA[4].Replace(",", "."))).Replace("@5", LiteralNumerico(arrCADENA[5]));
+                                        qryDetalle = "declare @iva numeric, @precioventaneto numeric, @porcencomi numeric, @ultimo numeric, @promedio numeric  set @iva = (select porcentajeiva from iva where codiva = (select codiva from productos where codproducto = @2 ) )  set @porcencomi = (select porcencomi from productos where codproducto = @2 )  set @ultimo = (select ultimocosto from productos where codproducto = @2 )  set @promedio = (select costopp from productos where codproducto = @2 )  set @precioventaneto = (select precioventa from precio where codproducto = @2 and codlista = (select codlista from clientes where codcliente = (select codcliente from presupuestoventas where codpresupuesto = @c )) )  insert into PRESUPUESTOVENTASDETALLE(CODPRESUPUESTO, CODPRODUCTO, PRECIOVENTABRUTO, PRECIOVENTALISTA, CANTIDAD, codmoneda, iva, precioventaneto, porcencomi, descuento, costoultimo, costopromedio)  values (@c ,@2 ,@3 ,@3 ,@4, 1, @iva , @precioventaneto, @porcencomi, @5, @ultimo, @promedio)       update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c  ";
+                                        qryDetalle = qryDetalle.Replace("@c", _ultimo_CODPRESUPUESTO.ToString()).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralNumerico(arrCADENA[4].Replace(",", "."))).Replace("@5", LiteralNumerico(arrCADENA[5]));
 
-                                        rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeader));
+                                        rowsAffected = MisFunciones.EjecutarConsulta(qryDetalle);
                                         if (rowsAffected > 0)
                                         {
                                             //nada
                                         }
                                         else
                                         {
-                                            MisFunciones.EscribirTXT_AUDITORIA("Detalle3", qryHeader, @"NO_INSERTO\PEDIDO");
+                                            MisFunciones.EscribirTXT_AUDITORIA("Detalle3", qryDetalle, @"NO_INSERTO\PEDIDO");
                                             System.Diagnostics.Debug.WriteLine(">>>>> Error al insertar registro! >>>>> " + arrCADENA[0] + " " + arrCADENA[1] + " " + arrCADENA[2] + " " + arrCADENA[3] + " " + arrCADENA[4] + " " + arrCADENA[5] + " ");
                                         }
                                         //--------------------------------
@@ -244,17 +244,17 @@ namespace TCP___Dalnolix
                                     }
                                     else
                                     {
-                                        qryHeader = "declare @iva numeric, @precioventaneto numeric, @porcencomi numeric, @ultimo numeric/*, @promedio numeric*/  set @iva = (select porcentajeiva from iva where codiva = (select codiva from productos where codproducto = @2 ) )  set @porcencomi = (select porcencomi from productos where codproducto = @2 )  set @ultimo = (select ultimocosto from productos where codproducto = @2 )  set @precioventaneto = (select precioventa from precio where codproducto = @2 and codlista = (select codlista from clientes where codcliente = (select codcliente from presupuestoventas where codpresupuesto = @c )) )  insert into PRESUPUESTOVENTASDETALLE(CODPRESUPUESTO, CODPRODUCTO, PRECIOVENTABRUTO, PRECIOVENTALISTA, CANTIDAD, codmoneda, iva, precioventaneto, porcencomi, descuento, costoultimo/*, costopromedio*/, lineanumero)  values (@c ,@2 ,@3 ,@3 ,@4, 1, @iva , @precioventaneto, @porcencomi, @5, @ultimo/*, @promedio*/, 0)       update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c  ";
-                                        qryHeader = qryHeader.Replace("@c", _ultimo_CODPRESUPUESTO.ToString()).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralNumerico(arrCADENA[4].Replace(",", "."))).Replace("@5", LiteralNumerico(arrCADENA[5]));
+                                        qryDetalle = "declare @iva numeric, @precioventaneto numeric, @porcencomi numeric, @ultimo numeric/*, @promedio numeric*/  set @iva = (select porcentajeiva from iva where codiva = (select codiva from productos where codproducto = @2 ) )  set @porcencomi = (select porcencomi from productos where codproducto = @2 )  set @ultimo = (select ultimocosto from productos where codproducto = @2 )  set @precioventaneto = (select precioventa from precio where codproducto = @2 and codlista = (select codlista from clientes where codcliente = (select codcliente from presupuestoventas where codpresupuesto = @c )) )  insert into PRESUPUESTOVENTASDETALLE(CODPRESUPUESTO, CODPRODUCTO, PRECIOVENTABRUTO, PRECIOVENTALISTA, CANTIDAD, codmoneda, iva, precioventaneto, porcencomi, descuento, costoultimo/*, costopromedio*/, lineanumero)  values (@c ,@2 ,@3 ,@3 ,@4, 1, @iva , @precioventaneto, @porcencomi, @5, @ultimo/*, @promedio*/, 0)       update presupuestoventas set totaliva = totaliva + round((((@precioventaneto * @iva)/100) * @4),0) where codpresupuesto = @c  ";
+                                        qryDetalle = qryDetalle.Replace("@c", _ultimo_CODPRESUPUESTO.ToString()).Replace("@2", LiteralNumerico(arrCADENA[2])).Replace("@3", LiteralNumerico(arrCADENA[3])).Replace("@4", LiteralNumerico(arrCADENA[4].Replace(",", "."))).Replace("@5", LiteralNumerico(arrCADENA[5]));
 
-                                        Int32 rowsAffected = System.Convert.ToInt32(MisFunciones.EjecutarConsulta(qryHeader));
+                                        int rowsAffected = MisFunciones.EjecutarConsulta(qryDetalle);
                                         if (rowsAffected > 0)
                                         {
                                             //nada
                                         }
                                         else
                                         {
-                                            MisFunciones.EscribirTXT_AUDITORIA("Detalle4", qryHeader, @"NO_INSERTO\PEDIDO");
+                                            MisFunciones.EscribirTXT_AUDITORIA("Detalle4", qryDetalle, @"NO_INSERTO\PEDIDO");
                                             System.Diagnostics.Debug.WriteLine(">>>>> Error al insertar registro! >>>>> " + arrCADENA[0] + " " + arrCADENA[1] + " " + arrCADENA[2] + " " + arrCADENA[3] + " " + arrCADENA[4] + " " + arrCADENA[5] + " ");
                                         }
                                         //--------------------------------
@@ -262,10 +262,10 @@ namespace TCP___Dalnolix
                                     }
                                 }
                             }
-                            catch (Exception localException)
+                            catch (Exception ex)
                             {
-                                EscribirTXT_titulado3("ERROR_", localException.Message);
-                                MisFunciones.EscribirTXT_AUDITORIA("ERROR", localException.Message + Environment.NewLine + Environment.NewLine + qry + Environment.NewLine + Environment.NewLine + qryHeaderAux + Environment.NewLine + Environment.NewLine + qryHeader, @"ERRORES");
+                                EscribirTXT_titulado3("ERROR_", ex.Message);
+                                MisFunciones.EscribirTXT_AUDITORIA("ERROR", ex.Message + Environment.NewLine + Environment.NewLine + qry + Environment.NewLine + Environment.NewLine + qryHeaderAux + Environment.NewLine + Environment.NewLine + qryDetalle, @"ERRORES");
                             }
 
                             
@@ -303,13 +303,13 @@ namespace TCP___Dalnolix
         /// <summary>
         /// Para que consulte el total y se lo asigne en la cabecera
         /// </summary>
-        /// <param name="_ultimo_codnotificacion">codigo de la cabecera del pedido se le debe indicar por parametro</param>
-        private void ActualizarPrecioEnCabecera(int _ultimo_codnotificacion)
+        /// <param name="_ultimo_codpresupuesto">codigo de la cabecera del pedido se le debe indicar por parametro</param>
+        private void ActualizarPrecioEnCabecera(int _ultimo_codpresupuesto)
         {
             // se guarda el total 
             string qryAuxSql = "update presupuestoventas set totalgravada = (select round(sum(CANTIDAD * PRECIOVENTANETO),0) from PRESUPUESTOVENTASDETALLE where CODPRESUPUESTO = @c ) where codpresupuesto = @c ";
 
-            qryAuxSql = qryAuxSql.Replace("@c", _ultimo_codnotificacion.ToString());
+            qryAuxSql = qryAuxSql.Replace("@c", _ultimo_codpresupuesto.ToString());
 
             try
             {
@@ -320,22 +320,22 @@ namespace TCP___Dalnolix
                 SqlCommand oComImp = new SqlCommand(qryAuxSql, con);
                 oComImp.ExecuteNonQuery();
             }
-            catch (Exception localException)
+            catch (Exception ex)
             {
-                EscribirTXT_titulado3("ERROR_", localException.Message, qryAuxSql, @"ActualizarPrecioEnCabecera()");
+                EscribirTXT_titulado3("ERROR_", ex.Message, qryAuxSql, @"ActualizarPrecioEnCabecera()");
             }
             finally
             {
             }
         }
 
-        private void ActualizarPrecioEnCabeceraVenta(int _ultimo_codnotificacion)
+        private void ActualizarPrecioEnCabeceraVenta(int _ultimo_codventa)
         {
             string qryAuxSql = "update ventas set totalgravada = (select ISNULL(round(sum(CANTIDADVENTA * PRECIOVENTANETO),0),0) from VENTASDETALLE where CODVENTA = @c and IVA <> 0) where codventa = @c " + Environment.NewLine +
                                    "update ventas set totaliva = round(totaliva, 0) where codventa = @c " + Environment.NewLine +
                                    "update ventas set totalexenta = (select ISNULL(round(sum(CANTIDADVENTA * PRECIOVENTALISTA),0),0) from VENTASDETALLE where CODVENTA = @c and IVA = 0) where codventa = @c ";
 
-            qryAuxSql = qryAuxSql.Replace("@c", _ultimo_codnotificacion.ToString());
+            qryAuxSql = qryAuxSql.Replace("@c", _ultimo_codventa.ToString());
 
             try
             {
@@ -346,12 +346,12 @@ namespace TCP___Dalnolix
                 SqlCommand oComImp = new SqlCommand(qryAuxSql, con);
                 oComImp.ExecuteNonQuery();
 
-                ActualizarCajaFormaCobroYFacturaCobrar(_ultimo_codnotificacion);
-                InsertarRegistroEnAuditoria(_ultimo_codnotificacion);
+                ActualizarCajaFormaCobroYFacturaCobrar(_ultimo_codventa);
+                InsertarRegistroEnAuditoria(_ultimo_codventa);
             }
-            catch (Exception localException)
+            catch (Exception ex)
             {
-                EscribirTXT_titulado3("ERROR_", localException.Message, qryAuxSql, @"ActualizarPrecioEnCabeceraVenta()");
+                EscribirTXT_titulado3("ERROR_", ex.Message, qryAuxSql, @"ActualizarPrecioEnCabeceraVenta()");
             }
             finally
             {
@@ -385,9 +385,9 @@ namespace TCP___Dalnolix
                         SqlCommand oComImp = new SqlCommand(qryAuxSql, con);
                         oComImp.ExecuteNonQuery();
                     }
-                    catch (Exception localException)
+                    catch (Exception ex)
                     {
-                        EscribirTXT_titulado3("ERROR_", localException.Message, qryAuxSql, @"ActualizarCajaFormaCobro()");
+                        EscribirTXT_titulado3("ERROR_", ex.Message, qryAuxSql, @"ActualizarCajaFormaCobro()");
                     }
                     finally
                     {
@@ -414,9 +414,9 @@ namespace TCP___Dalnolix
                     SqlCommand oComImp = new SqlCommand(qryAuxSql, con);
                     oComImp.ExecuteNonQuery();
                 }
-                catch (Exception localException)
+                catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", localException.Message, qryAuxSql, @"ActualizarFacturaCobrar()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, qryAuxSql, @"ActualizarFacturaCobrar()");
                 }
                 finally
                 {
@@ -447,9 +447,9 @@ namespace TCP___Dalnolix
                 SqlCommand oComImp = new SqlCommand(qryAuxSql, con);
                 oComImp.ExecuteNonQuery();
             }
-            catch (Exception localException)
+            catch (Exception ex)
             {
-                EscribirTXT_titulado3("ERROR_", localException.Message, qryAuxSql, @"InsertarRegistroEnAuditoria()");
+                EscribirTXT_titulado3("ERROR_", ex.Message, qryAuxSql, @"InsertarRegistroEnAuditoria()");
             }
             finally
             {
