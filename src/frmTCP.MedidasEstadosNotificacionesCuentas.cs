@@ -14,7 +14,7 @@ namespace TCP___Dalnolix
 
         private void SincronizarUnidadMedidas_Proceso()
         {
-            string xxx = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string ROL_USUARIO = STR_CADENA_A_OPERAR.Substring(0, 2);
             string NUM_COBRADOR = "";
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -26,7 +26,7 @@ namespace TCP___Dalnolix
                     break;
                 }
             }
-            string VentasDeCobrador = "SELECT * FROM UNIDADMEDIDA ";
+            string Consulta = "SELECT * FROM UNIDADMEDIDA ";
 
             if (STR_CADENA_A_OPERAR == "!")
             {
@@ -36,7 +36,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(VentasDeCobrador, con);
+                    SqlCommand cmd = new SqlCommand(Consulta, con);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
                     {
@@ -52,7 +52,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarUnidadMedidas_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, Consulta, "SincronizarUnidadMedidas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -65,9 +65,9 @@ namespace TCP___Dalnolix
             }
             else
             {
-                string CambioEnClavePrimaria = "";
-                VentasDeCobrador += "WHERE ";
-                CambioEnClavePrimaria = VentasDeCobrador;
+                string ConsultaNuevos = "";
+                Consulta += "WHERE ";
+                ConsultaNuevos = Consulta;
                 string ValorAcumulador = "";
                 List<string> Valores = new List<string>();
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -75,8 +75,8 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
                     {
-                        VentasDeCobrador += "(CODMEDIDA = @p" + Valores.Count + " ";
-                        CambioEnClavePrimaria += "CODMEDIDA != @p" + Valores.Count + " AND ";
+                        Consulta += "(CODMEDIDA = @p" + Valores.Count + " ";
+                        ConsultaNuevos += "CODMEDIDA != @p" + Valores.Count + " AND ";
                         Valores.Add(ValorAcumulador);
                         ValorAcumulador = "";
                     }
@@ -85,7 +85,7 @@ namespace TCP___Dalnolix
                         if (ValorAcumulador.Contains("pm") || ValorAcumulador.Contains("p.m.") || ValorAcumulador.Contains("PM") || ValorAcumulador.Contains("P.M."))
                             CorregirHora_PM(ref ValorAcumulador);
                         ValorAcumulador = ValorAcumulador.Replace(" a.m.", "").Replace(" A.M.", "").Replace(" p.m.", "").Replace(" P.M.", "").Replace(" am", "").Replace(" AM", "").Replace(" pm", "").Replace(" PM", "");
-                        VentasDeCobrador += "AND FECGRA > @p" + Valores.Count + ") OR "; Valores.Add(ValorAcumulador + ".999"); ValorAcumulador = "";
+                        Consulta += "AND FECGRA > @p" + Valores.Count + ") OR "; Valores.Add(ValorAcumulador + ".999"); ValorAcumulador = "";
 
                     }
                     else { ValorAcumulador += STR_CADENA_A_OPERAR.Substring(i, 1); }
@@ -93,8 +93,8 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
-                        VentasDeCobrador = VentasDeCobrador.Substring(0, VentasDeCobrador.Length - 3);
-                        CambioEnClavePrimaria = CambioEnClavePrimaria.Substring(0, CambioEnClavePrimaria.Length - 4);
+                        Consulta = Consulta.Substring(0, Consulta.Length - 3);
+                        ConsultaNuevos = ConsultaNuevos.Substring(0, ConsultaNuevos.Length - 4);
                         break;
                     }
                 }
@@ -104,7 +104,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(CambioEnClavePrimaria, con);
+                    SqlCommand cmd = new SqlCommand(ConsultaNuevos, con);
                     for (int v = 0; v < Valores.Count; v++) cmd.Parameters.AddWithValue("@p" + v, Valores[v]);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
@@ -121,7 +121,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, CambioEnClavePrimaria, "SincronizarUnidadMedidas_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, ConsultaNuevos, "SincronizarUnidadMedidas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -136,7 +136,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(VentasDeCobrador, con);
+                    SqlCommand cmd = new SqlCommand(Consulta, con);
                     for (int v = 0; v < Valores.Count; v++) cmd.Parameters.AddWithValue("@p" + v, Valores[v]);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
@@ -153,7 +153,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarUnidadMedidas_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, Consulta, "SincronizarUnidadMedidas_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -164,7 +164,7 @@ namespace TCP___Dalnolix
 
         private void SincronizarEstadoProductos_Proceso()
         {
-            string xxx = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string ROL_USUARIO = STR_CADENA_A_OPERAR.Substring(0, 2);
             string NUM_COBRADOR = "";
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -176,7 +176,7 @@ namespace TCP___Dalnolix
                     break;
                 }
             }
-            string VentasDeCobrador = "SELECT * FROM ESTADOPRODUCTO ";
+            string Consulta = "SELECT * FROM ESTADOPRODUCTO ";
 
             if (STR_CADENA_A_OPERAR == "!")
             {
@@ -186,7 +186,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(VentasDeCobrador, con);
+                    SqlCommand cmd = new SqlCommand(Consulta, con);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
                     {
@@ -202,7 +202,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarEstadoProductos_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, Consulta, "SincronizarEstadoProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -215,9 +215,9 @@ namespace TCP___Dalnolix
             }
             else
             {
-                string CambioEnClavePrimaria = "";
-                VentasDeCobrador += "WHERE ";
-                CambioEnClavePrimaria = VentasDeCobrador;
+                string ConsultaNuevos = "";
+                Consulta += "WHERE ";
+                ConsultaNuevos = Consulta;
                 string ValorAcumulador = "";
                 List<string> Valores = new List<string>();
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -225,8 +225,8 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
                     {
-                        VentasDeCobrador += "(CODESTADOPRODUCTO = @p" + Valores.Count + " ";
-                        CambioEnClavePrimaria += "CODESTADOPRODUCTO != @p" + Valores.Count + " AND ";
+                        Consulta += "(CODESTADOPRODUCTO = @p" + Valores.Count + " ";
+                        ConsultaNuevos += "CODESTADOPRODUCTO != @p" + Valores.Count + " AND ";
                         Valores.Add(ValorAcumulador);
                         ValorAcumulador = "";
                     }
@@ -235,7 +235,7 @@ namespace TCP___Dalnolix
                         if (ValorAcumulador.Contains("pm") || ValorAcumulador.Contains("p.m.") || ValorAcumulador.Contains("PM") || ValorAcumulador.Contains("P.M."))
                             CorregirHora_PM(ref ValorAcumulador);
                         ValorAcumulador = ValorAcumulador.Replace(" a.m.", "").Replace(" A.M.", "").Replace(" p.m.", "").Replace(" P.M.", "").Replace(" am", "").Replace(" AM", "").Replace(" pm", "").Replace(" PM", "");
-                        VentasDeCobrador += "AND FECGRA > @p" + Valores.Count + ") OR "; Valores.Add(ValorAcumulador + ".999"); ValorAcumulador = "";
+                        Consulta += "AND FECGRA > @p" + Valores.Count + ") OR "; Valores.Add(ValorAcumulador + ".999"); ValorAcumulador = "";
 
                     }
                     else { ValorAcumulador += STR_CADENA_A_OPERAR.Substring(i, 1); }
@@ -243,8 +243,8 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
-                        VentasDeCobrador = VentasDeCobrador.Substring(0, VentasDeCobrador.Length - 3);
-                        CambioEnClavePrimaria = CambioEnClavePrimaria.Substring(0, CambioEnClavePrimaria.Length - 4);
+                        Consulta = Consulta.Substring(0, Consulta.Length - 3);
+                        ConsultaNuevos = ConsultaNuevos.Substring(0, ConsultaNuevos.Length - 4);
                         break;
                     }
                 }
@@ -254,7 +254,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(CambioEnClavePrimaria, con);
+                    SqlCommand cmd = new SqlCommand(ConsultaNuevos, con);
                     for (int v = 0; v < Valores.Count; v++) cmd.Parameters.AddWithValue("@p" + v, Valores[v]);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
@@ -271,7 +271,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, CambioEnClavePrimaria, "SincronizarEstadoProductos_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, ConsultaNuevos, "SincronizarEstadoProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -286,7 +286,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(VentasDeCobrador, con);
+                    SqlCommand cmd = new SqlCommand(Consulta, con);
                     for (int v = 0; v < Valores.Count; v++) cmd.Parameters.AddWithValue("@p" + v, Valores[v]);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
@@ -303,7 +303,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarEstadoProductos_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, Consulta, "SincronizarEstadoProductos_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -314,7 +314,7 @@ namespace TCP___Dalnolix
 
         private void SincronizarTipoNotificaciones_Proceso()
         {
-            string xxx = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string ROL_USUARIO = STR_CADENA_A_OPERAR.Substring(0, 2);
             string NUM_COBRADOR = "";
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -326,7 +326,7 @@ namespace TCP___Dalnolix
                     break;
                 }
             }
-            string VentasDeCobrador = "SELECT * FROM TIPONOTIFICACION ";
+            string Consulta = "SELECT * FROM TIPONOTIFICACION ";
 
             if (STR_CADENA_A_OPERAR == "!")
             {
@@ -336,7 +336,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(VentasDeCobrador, con);
+                    SqlCommand cmd = new SqlCommand(Consulta, con);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
                     {
@@ -352,7 +352,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarTipoNotificaciones_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, Consulta, "SincronizarTipoNotificaciones_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -365,9 +365,9 @@ namespace TCP___Dalnolix
             }
             else
             {
-                string CambioEnClavePrimaria = "";
-                VentasDeCobrador += "WHERE ";
-                CambioEnClavePrimaria = VentasDeCobrador;
+                string ConsultaNuevos = "";
+                Consulta += "WHERE ";
+                ConsultaNuevos = Consulta;
                 string ValorAcumulador = "";
                 List<string> Valores = new List<string>();
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -375,8 +375,8 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
                     {
-                        VentasDeCobrador += "(CODTIPONOTIFICACION = @p" + Valores.Count + " ";
-                        CambioEnClavePrimaria += "CODTIPONOTIFICACION != @p" + Valores.Count + " AND ";
+                        Consulta += "(CODTIPONOTIFICACION = @p" + Valores.Count + " ";
+                        ConsultaNuevos += "CODTIPONOTIFICACION != @p" + Valores.Count + " AND ";
                         Valores.Add(ValorAcumulador);
                         ValorAcumulador = "";
                     }
@@ -385,7 +385,7 @@ namespace TCP___Dalnolix
                         if (ValorAcumulador.Contains("pm") || ValorAcumulador.Contains("p.m.") || ValorAcumulador.Contains("PM") || ValorAcumulador.Contains("P.M."))
                             CorregirHora_PM(ref ValorAcumulador);
                         ValorAcumulador = ValorAcumulador.Replace(" a.m.", "").Replace(" A.M.", "").Replace(" p.m.", "").Replace(" P.M.", "").Replace(" am", "").Replace(" AM", "").Replace(" pm", "").Replace(" PM", "");
-                        VentasDeCobrador += "AND FECGRA > @p" + Valores.Count + ") OR "; Valores.Add(ValorAcumulador + ".999"); ValorAcumulador = "";
+                        Consulta += "AND FECGRA > @p" + Valores.Count + ") OR "; Valores.Add(ValorAcumulador + ".999"); ValorAcumulador = "";
 
                     }
                     else { ValorAcumulador += STR_CADENA_A_OPERAR.Substring(i, 1); }
@@ -393,8 +393,8 @@ namespace TCP___Dalnolix
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
-                        VentasDeCobrador = VentasDeCobrador.Substring(0, VentasDeCobrador.Length - 3);
-                        CambioEnClavePrimaria = CambioEnClavePrimaria.Substring(0, CambioEnClavePrimaria.Length - 4);
+                        Consulta = Consulta.Substring(0, Consulta.Length - 3);
+                        ConsultaNuevos = ConsultaNuevos.Substring(0, ConsultaNuevos.Length - 4);
                         break;
                     }
                 }
@@ -404,7 +404,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(CambioEnClavePrimaria, con);
+                    SqlCommand cmd = new SqlCommand(ConsultaNuevos, con);
                     for (int v = 0; v < Valores.Count; v++) cmd.Parameters.AddWithValue("@p" + v, Valores[v]);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
@@ -421,7 +421,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, CambioEnClavePrimaria, "SincronizarTipoNotificaciones_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, ConsultaNuevos, "SincronizarTipoNotificaciones_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -436,7 +436,7 @@ namespace TCP___Dalnolix
                     if (con.State == System.Data.ConnectionState.Closed)
                         con.Open();
                     STR_RESPUESTA = "";
-                    SqlCommand cmd = new SqlCommand(VentasDeCobrador, con);
+                    SqlCommand cmd = new SqlCommand(Consulta, con);
                     for (int v = 0; v < Valores.Count; v++) cmd.Parameters.AddWithValue("@p" + v, Valores[v]);
                     SqlDataReader lector = cmd.ExecuteReader();
                     while (lector.Read())
@@ -453,7 +453,7 @@ namespace TCP___Dalnolix
                 }
                 catch (Exception ex)
                 {
-                    EscribirTXT_titulado3("ERROR_", ex.Message, VentasDeCobrador, "SincronizarTipoNotificaciones_Proceso()");
+                    EscribirTXT_titulado3("ERROR_", ex.Message, Consulta, "SincronizarTipoNotificaciones_Proceso()");
                     System.Diagnostics.Debug.WriteLine("ERROR EN ALGUNA PARTE!!!    : " + ex.ToString());
                     con.Close();
                 }
@@ -466,7 +466,7 @@ namespace TCP___Dalnolix
 
         private void SincronizarCuentas_Proceso()
         {
-            string xxx = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string ROL_USUARIO = STR_CADENA_A_OPERAR.Substring(0, 2);
             string NUM_COBRADOR = "";
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -518,7 +518,7 @@ namespace TCP___Dalnolix
             }
             else
             {
-                string CambioEnClavePrimaria = "";
+                string ValorAcumulador = "";
                 List<string> VentasExcluidas = new List<string>();
 
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
@@ -526,11 +526,11 @@ namespace TCP___Dalnolix
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "?")
                     {
                         VentasDeCobrador = VentasDeCobrador.Replace("ORDER BY", "AND V.CODVENTA <> @v" + VentasExcluidas.Count + " ORDER BY");
-                        VentasExcluidas.Add(CambioEnClavePrimaria);
-                        CambioEnClavePrimaria = "";
+                        VentasExcluidas.Add(ValorAcumulador);
+                        ValorAcumulador = "";
                     }
                     else
-                        CambioEnClavePrimaria += STR_CADENA_A_OPERAR.Substring(i, 1);
+                        ValorAcumulador += STR_CADENA_A_OPERAR.Substring(i, 1);
 
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
