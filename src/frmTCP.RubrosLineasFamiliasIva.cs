@@ -13,8 +13,8 @@ namespace TCP___Dalnolix
     {
         private void SincronizarTipoRubro_Proceso()
         {
-            String char0y1 = STR_CADENA_A_OPERAR.Substring(0, 2),
-                capturaAUX = "";
+            String rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2),
+                numeroUsuario = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
 
@@ -22,7 +22,7 @@ namespace TCP___Dalnolix
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 if (STR_CADENA_A_OPERAR.Substring(i, 1) == "]")
                 {
-                    capturaAUX = STR_CADENA_A_OPERAR.Substring(0, i);
+                    numeroUsuario = STR_CADENA_A_OPERAR.Substring(0, i);
                     STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(i + 1);
                     break;
                 }
@@ -82,7 +82,6 @@ namespace TCP___Dalnolix
                 STR_AUXILIAR_SINCRO = "";
                 List<String> codigos = new List<String>(), fechas = new List<String>();
 
-                //SELF DESTRUCT
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 {
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
@@ -90,7 +89,7 @@ namespace TCP___Dalnolix
                         querySQL = querySQL + "(CODRUBRO = @cod" + codigos.Count + " ";
                         querySQLa = querySQLa + "CODRUBRO != @cod" + codigos.Count + " AND ";
                         codigos.Add(STR_AUXILIAR_SINCRO);
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else if (STR_CADENA_A_OPERAR.Substring(i, 1) == "?")
                     {
@@ -101,21 +100,18 @@ namespace TCP___Dalnolix
 
                         querySQL = querySQL + "AND FECGRA > @fec" + fechas.Count + ") OR ";
                         fechas.Add(STR_AUXILIAR_SINCRO + ".999");
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else
                         STR_AUXILIAR_SINCRO = STR_AUXILIAR_SINCRO + STR_CADENA_A_OPERAR.Substring(i, 1);
 
-                    //DESTRUCCION
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
                         querySQL = querySQL.Substring(0, querySQL.Length - 3);
                         querySQLa = querySQLa.Substring(0, querySQLa.Length - 4);
                         break;
                     }
-                    //FIN SELF DESTRUCT
                 }
-                //FIN SELF DESTRUCT
 
                 try
                 {
@@ -198,17 +194,17 @@ namespace TCP___Dalnolix
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_RUBROS";
                 ResponderDebidamente();
             }
-        }//PROCESO_
+        }
         private void SincronizarTipoLinea_Proceso()
         {
-            String char0y1 = STR_CADENA_A_OPERAR.Substring(0, 2),
-                capturaAUX = "";
+            String rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2),
+                numeroUsuario = "";
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
             //CAPTURA DE "[##]"
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 if (STR_CADENA_A_OPERAR.Substring(i, 1) == "]")
                 {
-                    capturaAUX = STR_CADENA_A_OPERAR.Substring(0, i);
+                    numeroUsuario = STR_CADENA_A_OPERAR.Substring(0, i);
                     STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(i + 1);
                     break;
                 }
@@ -269,7 +265,6 @@ namespace TCP___Dalnolix
                 STR_AUXILIAR_SINCRO = "";
                 List<String> codigos = new List<String>(), fechas = new List<String>();
 
-                //SELF DESTRUCT
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 {
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
@@ -277,7 +272,7 @@ namespace TCP___Dalnolix
                         querySQL = querySQL + "(CODLINEA = @cod" + codigos.Count + " ";
                         querySQLa = querySQLa + "CODLINEA != @cod" + codigos.Count + " AND ";
                         codigos.Add(STR_AUXILIAR_SINCRO);
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else if (STR_CADENA_A_OPERAR.Substring(i, 1) == "?")
                     {
@@ -288,21 +283,18 @@ namespace TCP___Dalnolix
 
                         querySQL = querySQL + "AND FECGRA > @fec" + fechas.Count + ") OR ";
                         fechas.Add(STR_AUXILIAR_SINCRO + ".999");
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else
                         STR_AUXILIAR_SINCRO = STR_AUXILIAR_SINCRO + STR_CADENA_A_OPERAR.Substring(i, 1);
 
-                    //DESTRUCCION
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
                         querySQL = querySQL.Substring(0, querySQL.Length - 3);
                         querySQLa = querySQLa.Substring(0, querySQLa.Length - 4);
                         break;
                     }
-                    //FIN SELF DESTRUCT
                 }
-                //FIN SELF DESTRUCT
 
                 try
                 {
@@ -385,11 +377,11 @@ namespace TCP___Dalnolix
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_LINEAS";
                 ResponderDebidamente();
             }
-        }//PROCESO_
+        }
         private void SincronizarTipoFamilia_Proceso()
         {
-            String char0y1 = STR_CADENA_A_OPERAR.Substring(0, 2),
-                capturaAUX = "";
+            String rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2),
+                numeroUsuario = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
 
@@ -397,7 +389,7 @@ namespace TCP___Dalnolix
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 if (STR_CADENA_A_OPERAR.Substring(i, 1) == "]")
                 {
-                    capturaAUX = STR_CADENA_A_OPERAR.Substring(0, i);
+                    numeroUsuario = STR_CADENA_A_OPERAR.Substring(0, i);
                     STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(i + 1);
                     break;
                 }
@@ -458,7 +450,6 @@ namespace TCP___Dalnolix
                 STR_AUXILIAR_SINCRO = "";
                 List<String> codigos = new List<String>(), fechas = new List<String>();
 
-                //SELF DESTRUCT
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 {
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
@@ -466,7 +457,7 @@ namespace TCP___Dalnolix
                         querySQL = querySQL + "(CODFAMILIA = @cod" + codigos.Count + " ";
                         querySQLa = querySQLa + "CODFAMILIA != @cod" + codigos.Count + " AND ";
                         codigos.Add(STR_AUXILIAR_SINCRO);
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else if (STR_CADENA_A_OPERAR.Substring(i, 1) == "?")
                     {
@@ -477,21 +468,18 @@ namespace TCP___Dalnolix
 
                         querySQL = querySQL + "AND FECGRA > @fec" + fechas.Count + ") OR ";
                         fechas.Add(STR_AUXILIAR_SINCRO + ".999");
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else
                         STR_AUXILIAR_SINCRO = STR_AUXILIAR_SINCRO + STR_CADENA_A_OPERAR.Substring(i, 1);
 
-                    //DESTRUCCION
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
                         querySQL = querySQL.Substring(0, querySQL.Length - 3);
                         querySQLa = querySQLa.Substring(0, querySQLa.Length - 4);
                         break;
                     }
-                    //FIN SELF DESTRUCT
                 }
-                //FIN SELF DESTRUCT
 
                 try
                 {
@@ -574,11 +562,11 @@ namespace TCP___Dalnolix
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_FAMILIA";
                 ResponderDebidamente();
             }
-        }//PROCESO_
+        }
         private void SincronizarTipoIva_Proceso()
         {
-            String char0y1 = STR_CADENA_A_OPERAR.Substring(0, 2),
-                capturaAUX = "";
+            String rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2),
+                numeroUsuario = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
 
@@ -586,7 +574,7 @@ namespace TCP___Dalnolix
             for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 if (STR_CADENA_A_OPERAR.Substring(i, 1) == "]")
                 {
-                    capturaAUX = STR_CADENA_A_OPERAR.Substring(0, i);
+                    numeroUsuario = STR_CADENA_A_OPERAR.Substring(0, i);
                     STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(i + 1);
                     break;
                 }
@@ -649,7 +637,6 @@ namespace TCP___Dalnolix
                 STR_AUXILIAR_SINCRO = "";
                 List<String> codigos = new List<String>(), fechas = new List<String>();
 
-                //SELF DESTRUCT
                 for (int i = 0; i <= STR_CADENA_A_OPERAR.Length - 1; i++)
                 {
                     if (STR_CADENA_A_OPERAR.Substring(i, 1) == "*")
@@ -657,7 +644,7 @@ namespace TCP___Dalnolix
                         querySQL = querySQL + "(CODIVA = @cod" + codigos.Count + " ";
                         querySQLa = querySQLa + "CODIVA != @cod" + codigos.Count + " AND ";
                         codigos.Add(STR_AUXILIAR_SINCRO);
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else if (STR_CADENA_A_OPERAR.Substring(i, 1) == "?")
                     {
@@ -668,21 +655,18 @@ namespace TCP___Dalnolix
 
                         querySQL = querySQL + "AND FECGRA > @fec" + fechas.Count + ") OR ";
                         fechas.Add(STR_AUXILIAR_SINCRO + ".999");
-                        STR_AUXILIAR_SINCRO = ""; //ACORTADO Y ARMADO!
+                        STR_AUXILIAR_SINCRO = "";
                     }
                     else
                         STR_AUXILIAR_SINCRO = STR_AUXILIAR_SINCRO + STR_CADENA_A_OPERAR.Substring(i, 1);
 
-                    //DESTRUCCION
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
                     {
                         querySQL = querySQL.Substring(0, querySQL.Length - 3);
                         querySQLa = querySQLa.Substring(0, querySQLa.Length - 4);
                         break;
                     }
-                    //FIN SELF DESTRUCT
                 }
-                //FIN SELF DESTRUCT
 
                 try
                 {
@@ -769,6 +753,6 @@ namespace TCP___Dalnolix
                         STR_TIPO_RESPUESTA = "ACTUALIZAR_IVA";
                 ResponderDebidamente();
             }
-        }//PROCESO_
+        }
     }
 }
