@@ -1,8 +1,6 @@
 using System.Data.SqlClient;
 using System;
 using System.Windows.Forms;
-using System.CodeDom.Compiler;
-using System.Net.Mail;
 using System.Diagnostics;
 using System.Data;
 

@@ -1,10 +1,8 @@
 using System;
 using System.Data;
-using System.Data.Odbc;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO.Ports;
 using System.Net.Sockets;
 using System.Windows.Forms;
 

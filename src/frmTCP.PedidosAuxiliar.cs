@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.IO.Ports;
 using System.Data.SqlClient;
 using System.Windows.Forms;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Threading;
-using System.IO.Compression;
 using System.Diagnostics;
 
 using System.Data.SqlClient;
