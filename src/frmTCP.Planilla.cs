@@ -21,7 +21,7 @@ namespace TCP___Dalnolix
                 return;
             }
 
-            string numeroCobrador = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2);
             string numeroPlanilla = "";
 
 

@@ -19,7 +19,7 @@ namespace TCP___Dalnolix
         //PROCEDIMIENTO PARA SINCRONIZAR PRODUCTOS DEL SERVER
         private void SincronizarProductos_Proceso()
         {
-            string str_metodoyNumeroOp = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string str_rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2);
             string str_numeroUsuarioEntrada = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
@@ -266,7 +266,7 @@ namespace TCP___Dalnolix
         //PROCEDIMIENTO PARA SINCRONIZAR PROVEEDORES DEL SERVER
         private void SincronizarProveedores_Proceso()
         {
-            string str_metodoyNumeroOp = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string str_rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2);
             string str_numeroUsuarioEntrada = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
@@ -451,7 +451,7 @@ namespace TCP___Dalnolix
         //PROCEDIMIENTO PARA SINCRONIZAR (PRECIOS) DEL SERVER
         private void SincronizarTipoLista_Proceso()
         {
-            string str_metodoyNumeroOp = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string str_rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2);
             string str_numeroUsuarioEntrada = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
@@ -656,7 +656,7 @@ namespace TCP___Dalnolix
         //PROCEDIMIENTO PARA SINCRONIZAR BANCOS DEL SERVER
         private void SincronizarBancos_Proceso()
         {
-            string str_metodoyNumeroOp = STR_CADENA_A_OPERAR.Substring(0, 2);
+            string str_rolUsuario = STR_CADENA_A_OPERAR.Substring(0, 2);
             string str_numeroUsuarioEntrada = "";
 
             STR_CADENA_A_OPERAR = STR_CADENA_A_OPERAR.Substring(3);
