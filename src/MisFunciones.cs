@@ -113,12 +113,9 @@ namespace TCP___Dalnolix
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             doc.Load(_ruta);
             System.Xml.XmlNodeList _COLLECCION;
-            System.Xml.XmlNodeList _COMPAÑIA;
             System.Xml.XmlNodeList _listanode;//Nodo de lista.
             //Recuperar propiedades para la configuracion 
             _COLLECCION = doc.GetElementsByTagName("configuration");
-            _COMPAÑIA = ((System.Xml.XmlElement)_COLLECCION[0]).GetElementsByTagName("Usuario");
-            _COMPAÑIA = ((System.Xml.XmlElement)_COLLECCION[0]).GetElementsByTagName("Conect");
             _listanode = ((System.Xml.XmlElement)_COLLECCION[0]).GetElementsByTagName("add");
             string _strsql;
             foreach (System.Xml.XmlElement _items in _listanode)

@@ -56,8 +56,7 @@ namespace TCP___Dalnolix
                     SqlCommand cmd = new SqlCommand(STR_CONSULTA, con);
                     AgregarParametros(cmd, LST_PARAMETROS);
                     //dataReader encargaremos de guardar los valores que nos devuelve la consulta
-                    SqlDataReader dataReader = null;
-                    dataReader = cmd.ExecuteReader();
+                    SqlDataReader dataReader = cmd.ExecuteReader();
                     while (dataReader.Read())
                     {
                         //recojemos los datos que hemos logrado capturar
@@ -212,8 +211,7 @@ namespace TCP___Dalnolix
                     SqlCommand cmd = new SqlCommand(STR_CONSULTA_2, con);
                     AgregarParametros(cmd, LST_PARAMETROS);
                     //dataReader encargaremos de guardar los valores que nos devuelve la consulta
-                    SqlDataReader dataReader = null;
-                    dataReader = cmd.ExecuteReader();
+                    SqlDataReader dataReader = cmd.ExecuteReader();
                     while (dataReader.Read())
                     {
                         //recojemos los datos que hemos logrado capturar
@@ -319,8 +317,7 @@ namespace TCP___Dalnolix
                     SqlCommand cmd = new SqlCommand(STR_CONSULTA, con);
                     AgregarParametros(cmd, LST_PARAMETROS);
                     //dataReader encargaremos de guardar los valores que nos devuelve la consulta
-                    SqlDataReader dataReader = null;
-                    dataReader = cmd.ExecuteReader();
+                    SqlDataReader dataReader = cmd.ExecuteReader();
                     while (dataReader.Read())
                     {
                         //recojemos los datos que hemos logrado capturar

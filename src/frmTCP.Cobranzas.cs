@@ -245,7 +245,6 @@ namespace TCP___Dalnolix
                                     {
                                         //---> Modificar el saldocuot de la venta afectada
                                         string STR_SQL_FACTURACOBRAR = "";
-                                        SqlCommand MODIFICAR_SALDOCUOTA = new SqlCommand(STR_SQL_FACTURACOBRAR, con);
                                         string SQL_MODIFICAR_SALDOCUOTA = "UPDATE FACTURACOBRAR SET FECGRA = GETDATE(), SALDOCUOTA = SALDOCUOTA - @1 WHERE CODVENTA = @2 AND CODNUMEROCUOTA = @3";
                                         SqlCommand MODIFICAR_QUERY = new SqlCommand(SQL_MODIFICAR_SALDOCUOTA, con);
                                         AgregarParametro(MODIFICAR_QUERY, "@1", ARR_CAMPOS_RECIBOS[3]);

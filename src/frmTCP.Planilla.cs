@@ -147,7 +147,6 @@ namespace TCP___Dalnolix
                 string filtro_codcliente = "";
                 string filtro_codventa = "";
 
-                string[] x = new string[10];
 
 
 

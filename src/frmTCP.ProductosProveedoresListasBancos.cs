@@ -137,7 +137,7 @@ namespace TCP___Dalnolix
                     }
                     else
                     {
-                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1).ToString();
+                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1);
                     }
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
@@ -360,7 +360,7 @@ namespace TCP___Dalnolix
                     }
                     else
                     {
-                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1).ToString();
+                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1);
                     }
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
@@ -551,7 +551,7 @@ namespace TCP___Dalnolix
                     }
                     else
                     {
-                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1).ToString();
+                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1);
                     } 
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
@@ -750,7 +750,7 @@ namespace TCP___Dalnolix
                     }
                     else
                     {
-                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1).ToString();
+                        str_recibido = str_recibido + STR_CADENA_A_OPERAR.Substring(i, 1);
                     } 
 
                     if (STR_CADENA_A_OPERAR.Substring(i, 2) == "?!")
