@@ -20,7 +20,7 @@ namespace TCP___Dalnolix
             int IntContadorDetalleRegistroActual2 = 0;
 
             int IntTipoRegistro = 0; //0: pedido, 1: presupuesto
-            int LongCODIGOPRESUPUESTO = 0;
+            int IntCODIGOPRESUPUESTO = 0;
             string[] strArmadoDeRegistros = new string[9];
             for (int IntContadorCaracteres = 0; IntContadorCaracteres <= STR_CADENA_A_OPERAR.Length - 1; IntContadorCaracteres++)
             {
@@ -31,7 +31,7 @@ namespace TCP___Dalnolix
                     if (STR_CADENA_A_OPERAR.Substring(IntContadorCaracteres + 1, 1) == "1") //verificamos si es un pedido (0) o si es un presupuesto (1).
                     {
                         IntTipoRegistro = 0;
-                        if (LongCODIGOPRESUPUESTO != 0) ActualizarPrecioEnCabecera(LongCODIGOPRESUPUESTO);
+                        if (IntCODIGOPRESUPUESTO != 0) ActualizarPrecioEnCabecera(IntCODIGOPRESUPUESTO);
                     }
                     else IntTipoRegistro = 1;
                     IntContadorCaracteres++; //para skipear el 1 o el 0
@@ -209,7 +209,7 @@ namespace TCP___Dalnolix
                                     SqlCommand CMDObtenerCOD = new SqlCommand("SELECT TOP(1) CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE FECHAPRESUPUESTO = @7 ORDER BY FECGRA DESC", con);
                                     CMDObtenerCOD.Parameters.AddWithValue("@7", strArmadoDeRegistros[7]);
 
-                                    LongCODIGOPRESUPUESTO = Convert.ToInt32(CMDObtenerCOD.ExecuteScalar());
+                                    IntCODIGOPRESUPUESTO = Convert.ToInt32(CMDObtenerCOD.ExecuteScalar());
 
                                 }
                                 else
@@ -253,7 +253,7 @@ namespace TCP___Dalnolix
                                 //consulta detalle
                                 if (con.State == ConnectionState.Closed) con.Open();
                                 SqlCommand CMDConsultaPresupuestoExiste = new SqlCommand(CadenaConsultaPresupuestoExiste, con);
-                                CMDConsultaPresupuestoExiste.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
+                                CMDConsultaPresupuestoExiste.Parameters.AddWithValue("@c", IntCODIGOPRESUPUESTO);
                                 CMDConsultaPresupuestoExiste.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
                                 SqlDataReader DATAConsultaPresupuestoExiste = CMDConsultaPresupuestoExiste.ExecuteReader();
                                 if (DATAConsultaPresupuestoExiste.HasRows)
@@ -270,31 +270,31 @@ namespace TCP___Dalnolix
                                     {
                                         IntContadorDetalleRegistroActual2 = 0;
 
-                                        if (LongCODIGOPRESUPUESTO != 0)
+                                        if (IntCODIGOPRESUPUESTO != 0)
                                         {
                                             //ACTUALIZAR PRECIO EN CABECERA
-                                            ActualizarPrecioEnCabecera(LongCODIGOPRESUPUESTO);
+                                            ActualizarPrecioEnCabecera(IntCODIGOPRESUPUESTO);
                                         }
 
                                         #region "INSERTAR CABECERA SI O SI"
                                         STRNuevaCabecera = "declare @CODIGO as numeric, @NUMPEDIDO as numeric, @COTIZ2 as numeric, @CODRUTA as numeric, @CODVENDEDOR as numeric, @CODCLIENTE as numeric, @GPS_LATITUD as varchar(20), @GPS_LONGITUD as varchar(20), @FECHAPRESUPUESTO as varchar(20), @MODALIDADPAGO as numeric " +
                                         "set @CODIGO = (select isnull(MAX(codpresupuesto),0)+1 from PRESUPUESTOVENTAS) " +
                                         " " +
-                                        "set @NUMPEDIDO = (select isnull(NUMPRESUPUESTO + 1, (select isnull(MAX(numpresupuesto),0)+1 from PRESUPUESTOVENTAS)) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                        "set @NUMPEDIDO = (select isnull(NUMPRESUPUESTO + 1, (select isnull(MAX(numpresupuesto),0)+1 from PRESUPUESTOVENTAS)) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                         " " +
-                                        "set @CODVENDEDOR = (select isnull(CODVENDEDOR, 1) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                        "set @CODVENDEDOR = (select isnull(CODVENDEDOR, 1) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                         " " +
-                                        "set @CODCLIENTE = (select isnull(CODCLIENTE, 1) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                        "set @CODCLIENTE = (select isnull(CODCLIENTE, 1) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                         " " +
-                                            "set @GPS_LATITUD = (select isnull(GPS_LATITUD, '') from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                            "set @GPS_LATITUD = (select isnull(GPS_LATITUD, '') from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                             " " +
-                                            "set @GPS_LONGITUD = (select isnull(GPS_LONGITUD, '') from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                            "set @GPS_LONGITUD = (select isnull(GPS_LONGITUD, '') from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                             " " +
-                                        "set @FECHAPRESUPUESTO = (select CONVERT(VARCHAR, FECHAPRESUPUESTO, 103) + ' ' + CONVERT(VARCHAR, FECHAPRESUPUESTO, 108) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                        "set @FECHAPRESUPUESTO = (select CONVERT(VARCHAR, FECHAPRESUPUESTO, 103) + ' ' + CONVERT(VARCHAR, FECHAPRESUPUESTO, 108) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                         " " +
-                                        "set @MODALIDADPAGO = (select isnull(MODALIDADPAGO, 0) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                        "set @MODALIDADPAGO = (select isnull(MODALIDADPAGO, 0) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                         " " +
-                                        "set @COTIZ2 = (select isnull(COTIZACION2, 1) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + LongCODIGOPRESUPUESTO + " ) " +
+                                        "set @COTIZ2 = (select isnull(COTIZACION2, 1) from PRESUPUESTOVENTAS where CODPRESUPUESTO = " + IntCODIGOPRESUPUESTO + " ) " +
                                         " " +
                                         "set @CODRUTA = (SELECT CODRUTA FROM CLIENTES WHERE CODCLIENTE = @CODCLIENTE ) " +
                                         " " +
@@ -317,7 +317,7 @@ namespace TCP___Dalnolix
                                             //Correcto al insertar la cabecera nueva.
                                             SqlCommand CMDObtenerCOD = new SqlCommand("SELECT TOP(1) CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE FECHAPRESUPUESTO = @7 ORDER BY FECGRA DESC", con);
                                             CMDObtenerCOD.Parameters.AddWithValue("@7", strArmadoDeRegistros[7]);
-                                            LongCODIGOPRESUPUESTO = Convert.ToInt32(CMDObtenerCOD.ExecuteScalar());
+                                            IntCODIGOPRESUPUESTO = Convert.ToInt32(CMDObtenerCOD.ExecuteScalar());
                                         }
                                         else
                                         {
@@ -349,7 +349,7 @@ namespace TCP___Dalnolix
                                         " ";
 
                                         SqlCommand CMDNuevoDetalle = new SqlCommand(STR_Consulta_SQL, con);
-                                        CMDNuevoDetalle.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@c", IntCODIGOPRESUPUESTO);
                                         CMDNuevoDetalle.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
                                         CMDNuevoDetalle.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
                                         CMDNuevoDetalle.Parameters.AddWithValue("@4", decimal.Parse(strArmadoDeRegistros[4].Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture));
@@ -390,7 +390,7 @@ namespace TCP___Dalnolix
                                         " ";
 
                                         SqlCommand CMDNuevoDetalle = new SqlCommand(STR_Consulta_SQL, con);
-                                        CMDNuevoDetalle.Parameters.AddWithValue("@c", LongCODIGOPRESUPUESTO);
+                                        CMDNuevoDetalle.Parameters.AddWithValue("@c", IntCODIGOPRESUPUESTO);
                                         CMDNuevoDetalle.Parameters.AddWithValue("@2", strArmadoDeRegistros[2]);
                                         CMDNuevoDetalle.Parameters.AddWithValue("@3", strArmadoDeRegistros[3]);
                                         CMDNuevoDetalle.Parameters.AddWithValue("@4", decimal.Parse(strArmadoDeRegistros[4].Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture));
@@ -426,9 +426,9 @@ namespace TCP___Dalnolix
                 }
                 else if (STR_CADENA_A_OPERAR.Substring(IntContadorCaracteres, 2) == "!-") //este es el caracter de envio que me manda la otra aplicacion (inverso de los registros: documentos digitales enviados.)
                 {
-                    if (LongCODIGOPRESUPUESTO != 0)
+                    if (IntCODIGOPRESUPUESTO != 0)
                     {
-                        ActualizarPrecioEnCabecera(LongCODIGOPRESUPUESTO);
+                        ActualizarPrecioEnCabecera(IntCODIGOPRESUPUESTO);
                     }
 
 
